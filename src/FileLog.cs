@@ -1,0 +1,64 @@
+using BepInEx.Logging;
+
+namespace Tuneups
+{
+    // Writes a line to BepInEx's log file only, not to the console, while the plugin is starting.
+    internal static class FileLog
+    {
+        /// <summary>
+        /// The disk listener, once found.
+        /// </summary>
+        private static DiskLogListener watch;
+        /// <summary>
+        /// Set before the search, so the listeners are searched at most once, even if that search
+        /// throws.
+        /// </summary>
+        private static bool looked;
+
+        // Straight to the disk log listener when there is one; otherwise as a debug line.
+        internal static void Info(ManualLogSource source, string message)
+        {
+            if (source == null) return;
+
+            try
+            {
+                if (!looked)
+                {
+                    looked = true;
+                    foreach (ILogListener listener in Logger.Listeners)
+                    {
+                        if (listener is DiskLogListener disk)
+                        {
+                            watch = disk;
+                            break;
+                        }
+                    }
+                }
+                if (watch != null)
+                {
+                    // Sent to the disk listener directly, so the console listener never sees it.
+                    watch.LogEvent(source, new LogEventArgs(message, LogLevel.Info, source));
+                    return;
+                }
+            }
+            catch
+            {
+                // After a failure the line goes out as a debug line, and the search is not tried
+                // again.
+                watch = null;
+            }
+
+            try { source.LogDebug(message); } catch { }
+        }
+        internal static bool Starting = true;
+
+        // While starting, to the file only; after that, an ordinary info line.
+        internal static void Setup(ManualLogSource source, string message)
+        {
+            // While Starting is true, the line goes to the file only; once it is false, it is an
+            // ordinary info line.
+            if (Starting) Info(source, message);
+            else try { source?.LogInfo(message); } catch { }
+        }
+    }
+}
