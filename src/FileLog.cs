@@ -60,5 +60,13 @@ namespace Tuneups
             if (Starting) Info(source, message);
             else try { source?.LogInfo(message); } catch { }
         }
+
+        private static int s_answers;
+
+        // An answer went out to another player's game: noted in the file, a few times a session.
+        internal static void Answer()
+        {
+            if (s_answers++ < 10) Info(TuneupsPlugin.Log, "Take food out of troughs: the answer went to the other player's game over the network.");
+        }
     }
 }

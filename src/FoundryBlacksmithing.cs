@@ -372,7 +372,7 @@ namespace Tuneups
                 {
                     // Any other owner with "blacksmith" in its name is taken to handle these
                     // stations itself, so this stays off rather than give the bonus a second time.
-                    if (owner != TuneupsPlugin.PluginGUID && owner.IndexOf("blacksmith", StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (owner != TuneupsPlugin.Guid && owner.IndexOf("blacksmith", StringComparison.OrdinalIgnoreCase) >= 0)
                     { why = "BlacksmithingExpanded handles these stations itself (" + owner + " patches " + m.Name + ")"; return false; }
                 }
             }

@@ -1,0 +1,11 @@
+// Stands in for the game's interface IWaterInteractable: what water and tar count in and out (characters here).
+using UnityEngine;
+
+public interface IWaterInteractable
+{
+    Transform GetTransform();
+
+    int Increment(LiquidType type);
+
+    int Decrement(LiquidType type);
+}

@@ -1,0 +1,8 @@
+// Stands in for the game's class RandomEvent: a raid or other world event, centred where it runs.
+using UnityEngine;
+
+public class RandomEvent
+{
+    public string m_name = "";
+    public Vector3 m_pos;
+}

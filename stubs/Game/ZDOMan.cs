@@ -1,0 +1,34 @@
+// Stands in for the game's class ZDOMan: every networked object's data this game knows, by id and by zone sector.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class ZDOMan
+{
+    public static ZDOMan instance;
+
+    // This game's id on the network (the owner id of what it runs).
+    public static long s_sessionID = 1L;
+
+    private uint m_nextUid = 1U;
+    private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
+    private List<ZDO>[] m_objectsBySector = new List<ZDO>[ZoneSystem.c_WorldZones * ZoneSystem.c_WorldZones * 4];
+    private Dictionary<ZoneSystem.SectorIndex, List<ZDO>> m_portalObjects = new Dictionary<ZoneSystem.SectorIndex, List<ZDO>>();
+
+    public ZDOMan() => instance = this;
+
+    public static long GetSessionID() => s_sessionID;
+
+    // A new object made by this game at position, filed under its zone's sector.
+    public ZDO CreateNewZDO(Vector3 position, int prefabHash)
+    {
+        ZDO zdo = new ZDO(new ZDOID(s_sessionID, m_nextUid++), position, prefabHash);
+        zdo.SetOwner(s_sessionID);
+        m_objectsByID[zdo.m_uid] = zdo;
+        Vector2s zone = ZoneSystem.GetZone(position);
+        uint sector = ZoneSystem.SectorToIndex(zone.x, zone.y).Sector;
+        (m_objectsBySector[sector] ?? (m_objectsBySector[sector] = new List<ZDO>())).Add(zdo);
+        return zdo;
+    }
+
+    public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
+}
