@@ -85,6 +85,8 @@ internal static class AdventureBackpacksFix
                 TurnOn();
             else if (!on && Active)
                 TurnOff("turned off in the settings");
+            else if (!on && !s_givenUp)
+                State = "off: turned off in the settings";
             else if (on && !Active && s_givenUp)
                 TuneupsPlugin.Log?.LogWarning($"Adventure Backpacks fix stays off until you restart the game: it switched itself off earlier ({s_givenUpWhy}).");
         }

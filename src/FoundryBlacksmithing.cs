@@ -607,7 +607,7 @@ namespace Tuneups
             // Called even when no bonus was given; HandleCraftingXP checks eligibility itself.
             float xp = (float)s_xp.Invoke(null, new object[] { me, item });
             int got = data != null ? (int)s_dataLevel.GetValue(data) : 0;
-            Given++;
+            if (got > 0) { Given++; }
             if (s_logs++ < 30)
             {
                 TuneupsPlugin.Log?.LogInfo("Blacksmithing at the Frost Foundry: " + item.m_shared.m_name + " (quality " + item.m_quality + ") from the " + station + " "

@@ -477,6 +477,7 @@ namespace Tuneups
                     State = "off: turned off in the settings";
                     FileLog.Setup(TuneupsPlugin.Log, "Find distance fix off.");
                 }
+                else if (!on) State = "off: turned off in the settings";
             }
             catch (Exception e)
             {

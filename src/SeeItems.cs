@@ -367,7 +367,7 @@ namespace Tuneups
         internal static bool ParseArgs(string[] args, float fallback, bool objects, out List<string> names,
             out List<string> shown, out float radius, out bool clear, out string error)
         {
-            bool ok = SeeCreatures.Parse(args, fallback, new Func<string, bool>(IsKnown), objects ? 2000f : 500f,
+            bool ok = SeeCreatures.Parse(args, fallback, objects ? new Func<string, bool>(IsKnownAny) : IsKnown, objects ? 2000f : 500f,
                 out names, out shown, out radius, out clear, out error);
 
             // Whatever limit was passed to Parse, a search for everything is capped at 500 m, even
@@ -507,6 +507,8 @@ namespace Tuneups
                 Clear("you logged out");
                 return;
             }
+            // The host's sweep of the saved world goes on a slice a frame and starts again every few seconds.
+            SeeObjects.Tick();
 
             // With no player yet, the markers are kept and the scan waits.
             if ((UnityEngine.Object)Player.m_localPlayer == (UnityEngine.Object)null || Time.time < s_nextRefresh)
@@ -660,6 +662,8 @@ namespace Tuneups
         // the items are on screen.
         internal static void Follow()
         {
+            // The object markers first, so a search finding only objects has them placed too.
+            SeeObjects.Follow();
             if (s_marked.Count == 0) return;
 
             Camera cam = Utils.GetMainCamera();

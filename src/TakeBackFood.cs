@@ -312,8 +312,7 @@ namespace Tuneups
                 // only the owner's TakeOff acts. An owner without this mod has no handler, and the
                 // food stays on.
                 nview.InvokeRPC(Rpc, p.transform.position);
-                // Checks only s_logs and doesn't raise it; TakeOff raises it.
-                if (s_logs < 20 && !nview.IsOwner())
+                if (!nview.IsOwner() && s_logs++ < 20)
                     TuneupsPlugin.Log?.LogInfo("Take back raw food: asked the game that runs the " + st.m_name +
                         " to take back " + item + ".");
                 return true;

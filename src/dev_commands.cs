@@ -133,6 +133,7 @@ namespace Tuneups
             HideSetting = config.Bind(Section, HideKey, true, HideDescription);
             SeeItemsSetting = config.Bind(Section, SeeItemsKey, true, SeeItemsDescription);
             ItemColor = config.Bind(Section, ItemColorKey, DefaultItemColor, ItemColorDescription);
+            SeeObjects.Bind(config);
             // The colour handlers below are not held back by s_started; ColorChanged runs whenever
             // a colour changes.
             NoClipSetting.SettingChanged += (s, e) => { if (s_started) NoClip.Apply(NoClipSetting.Value); };

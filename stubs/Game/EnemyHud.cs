@@ -7,7 +7,8 @@ using UnityEngine;
 
 public class EnemyHud : MonoBehaviour
 {
-    private class HudData
+    // Public as in the publicized game assembly mods build against (BetterUI's enemy HUD reads it).
+    public class HudData
     {
         public Character m_character;
         public GameObject m_gui;

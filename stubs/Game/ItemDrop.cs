@@ -45,6 +45,7 @@ public class ItemDrop : MonoBehaviour, Hoverable
             public string m_setName = "";
             public StatusEffect m_equipStatusEffect;
             public float m_maxAdrenaline;
+            public float m_movementModifier;
             public GameObject m_spawnOnHitTerrain;
         }
 

@@ -16,6 +16,7 @@ public class Player : Humanoid
     private static FieldInfo[] s_equipmentModifierSourceFields =
     {
         typeof(ItemDrop.ItemData.SharedData).GetField(nameof(ItemDrop.ItemData.SharedData.m_maxAdrenaline)),
+        typeof(ItemDrop.ItemData.SharedData).GetField(nameof(ItemDrop.ItemData.SharedData.m_movementModifier)),
     };
 
     private static long s_nextPlayerID = 1000L;
@@ -32,7 +33,11 @@ public class Player : Humanoid
     public List<Recipe> m_knownRecipes = new List<Recipe>();
     public List<GameObject> m_availablePieces = new List<GameObject>();
 
+    // What the player looks at (the game finds it with a ray from the camera).
+    public GameObject m_hovering;
+
     private long m_playerID = s_nextPlayerID++;
+    private Skills m_skills;
     private List<SeasonalItemGroup> m_seasonalItemGroups = new List<SeasonalItemGroup>();
     private bool m_ghostMode;
     private Transform m_attachPoint;
@@ -44,6 +49,7 @@ public class Player : Humanoid
     protected override void Awake()
     {
         base.Awake();
+        m_skills = new Skills(this);
         s_players.Add(this);
     }
 
@@ -55,6 +61,19 @@ public class Player : Humanoid
     }
 
     public static List<Player> GetAllPlayers() => s_players;
+
+    // The use key on what the local player looks at; with Shift held it is the alternative use.
+    private void Update()
+    {
+        if (this == m_localPlayer && m_hovering != null && ZInput.GetButtonDown("Use"))
+            Interact(m_hovering, false, ZInput.GetButton("AltPlace"));
+    }
+
+    private bool Interact(GameObject go, bool hold, bool alt)
+    {
+        Interactable interactable = go.GetComponentInParent<Interactable>();
+        return interactable != null && interactable.Interact(this, hold, alt);
+    }
 
     public static bool IsPlayerInRange(Vector3 point, float range)
     {
@@ -73,6 +92,17 @@ public class Player : Humanoid
     }
 
     public long GetPlayerID() => m_playerID;
+
+    public float GetSkillLevel(Skills.SkillType skillType) => m_skills.GetSkillLevel(skillType);
+
+    public void RaiseSkill(Skills.SkillType skill, float value = 1f) => m_skills.RaiseSkill(skill, value);
+
+    // A skill reached a new level: the player is told.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnSkillLevelup(Skills.SkillType skill, float level)
+    {
+        Message(MessageHud.MessageType.TopLeft, "Skill improved " + skill + ": " + (int)level);
+    }
 
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
 

@@ -30,5 +30,15 @@ public class ZDOMan
         return zdo;
     }
 
+    // An object gone from the world: its data goes too.
+    public void DestroyZDO(ZDO zdo)
+    {
+        if (!m_objectsByID.Remove(zdo.m_uid)) return;
+        foreach (List<ZDO> sector in m_objectsBySector) sector?.Remove(zdo);
+    }
+
+    // Every object's data, for ZNetScene's loading.
+    internal List<ZDO> GetAllZDOs() => new List<ZDO>(m_objectsByID.Values);
+
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
 }

@@ -12,6 +12,13 @@ public static class ZInput
 
     public static bool GetMouseButton(int button) => button >= 0 && button < m_mouseButtons.Length && m_mouseButtons[button];
 
+    // The game's buttons by name, on the keys they have by default: Use is E, AltPlace (the alternative) Shift.
+    public static bool GetButtonDown(string name) => Input.GetKeyDown(Key(name));
+
+    public static bool GetButton(string name) => Input.GetKey(Key(name));
+
+    private static KeyCode Key(string name) => name == "Use" ? KeyCode.E : name == "AltPlace" ? KeyCode.LeftShift : KeyCode.None;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static float GetMouseScrollWheel()
     {

@@ -12,6 +12,9 @@ public class ZNetView : MonoBehaviour
     // While set, new views stay without data, as the game does when it makes prefabs.
     public static bool m_forceDisableInit;
 
+    // The data a view made by ZNetScene for a saved object takes, instead of new data.
+    public static ZDO m_initZDO;
+
     private ZDO m_zdo;
     private readonly Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
 
@@ -21,10 +24,11 @@ public class ZNetView : MonoBehaviour
     {
         if (m_forceDisableInit) return;
         int prefab = Utils.GetPrefabName(gameObject).GetStableHashCode();
-        m_zdo = ZDOMan.instance != null
+        m_zdo = m_initZDO ?? (ZDOMan.instance != null
             ? ZDOMan.instance.CreateNewZDO(transform.position, prefab)
-            : new ZDO(new ZDOID(ZDOMan.GetSessionID(), (uint)GetInstanceID()), transform.position, prefab);
+            : new ZDO(new ZDOID(ZDOMan.GetSessionID(), (uint)GetInstanceID()), transform.position, prefab));
         if (ZDOMan.instance == null) m_zdo.SetOwner(ZDOMan.GetSessionID());
+        m_initZDO = null;
         if (ZNetScene.instance != null) ZNetScene.instance.AddInstance(m_zdo, this);
     }
 
@@ -34,9 +38,12 @@ public class ZNetView : MonoBehaviour
         if (m_zdo != null && m_zdo.IsOwner()) m_zdo.m_position = transform.position;
     }
 
+    // Destroyed with its data, the object is gone from the world (its data too); a view that let go of its data
+    // first (ResetZDO: unloaded) leaves it, and ZNetScene loads the object again.
     private void OnDestroy()
     {
         if (m_zdo != null && ZNetScene.instance != null) ZNetScene.instance.RemoveInstance(m_zdo);
+        if (m_zdo != null) ZDOMan.instance?.DestroyZDO(m_zdo);
     }
 
     public ZDO GetZDO() => m_zdo;

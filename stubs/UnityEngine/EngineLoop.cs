@@ -73,8 +73,11 @@ namespace UnityEngine
     {
         None = 0,
         Minus = 45,
+        B = 98,
+        E = 101,
         H = 104,
         KeypadMinus = 269,
+        LeftShift = 304,
     }
 
     public static class Input

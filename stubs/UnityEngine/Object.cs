@@ -93,9 +93,9 @@ namespace UnityEngine
             return map[original];
         }
 
-        // Instantiate copies what Unity serializes: the engine's own state, public fields and [SerializeField] ones,
-        // nested [Serializable] classes, lists and arrays as copies; references into the copied tree point at the
-        // copies. Other fields keep what the new object's constructor gave them.
+        // Instantiate copies what Unity serializes: the engine's own state and public fields, with nested
+        // [Serializable] classes, lists and arrays as copies; references into the copied tree point at the copies.
+        // Other fields keep what the new object's constructor gave them.
         private static void CopyFields(object from, object to, Dictionary<Object, Object> map)
         {
             for (Type type = from.GetType(); type != null && type != typeof(Component) && type != typeof(object); type = type.BaseType)
@@ -103,8 +103,7 @@ namespace UnityEngine
                 if (type == typeof(MonoBehaviour)) continue;
                 bool engine = type.Assembly == typeof(Object).Assembly;
                 foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if ((engine || (f.IsPublic && !f.IsNotSerialized) || f.IsDefined(typeof(SerializeField), true))
-                        && CopyValue(f.GetValue(from), map, out object value))
+                    if ((engine || (f.IsPublic && !f.IsNotSerialized)) && CopyValue(f.GetValue(from), map, out object value))
                         f.SetValue(to, value);
             }
         }
@@ -158,9 +157,6 @@ namespace UnityEngine
             return s_messages[(type, message)] = found;
         }
     }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
 
     public class Component : Object
     {

@@ -142,12 +142,11 @@ namespace UnityEngine
         public static Color fogColor { get; set; }
         public static float fogDensity { get; set; }
         public static Color ambientLight { get; set; }
-        public static float ambientIntensity { get; set; } = 1f;
     }
 
     public enum TextureFormat { RGBA32 = 4 }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Point, Bilinear }
     public enum RenderTextureFormat { ARGB32 = 0 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
 

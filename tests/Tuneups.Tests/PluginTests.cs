@@ -14,8 +14,8 @@ namespace Tuneups.Tests
 
             Assert.Equal("Tuneups 1.1.16", lines[0]);
             Assert.Equal(36, lines.Count);
-            // No other mod is there for this one: it says why it is off.
-            Assert.StartsWith("Faster backpack check (Adventure Backpacks): off: ", lines[1]);
+            // Made for published builds that no stand-in matches: it says why it is off.
+            Assert.StartsWith("Faster enemy HUD (BetterUI): off: ", lines[5]);
             // Turned off in the .cfg before the start.
             Assert.Contains("Seasonal items all year: off: turned off in the settings", lines);
             Assert.Matches(@"Tuneups 1\.1\.16 loaded: \d+ tweaks on, \d+ off \(details in LogOutput\.log\)\.", Started.Log());
