@@ -63,6 +63,18 @@ public class Minimap : MonoBehaviour
 
     private void Awake() => instance = this;
 
+    // The game's pin pass, every frame.
+    private void Update() => UpdatePins();
+
+    // Opening or closing the big map (its root shows only while it is open); the pins are drawn again.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetMapMode(MapMode mode)
+    {
+        m_mode = mode;
+        if (m_largeRoot != null) m_largeRoot.SetActive(mode == MapMode.Large);
+        m_pinUpdateRequired = true;
+    }
+
     public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;
 
     public static bool InTextInput() => instance != null && instance.m_mode == MapMode.Large && instance.m_inTextInput;
@@ -73,6 +85,12 @@ public class Minimap : MonoBehaviour
         m_pins.Add(pin);
         m_pinUpdateRequired = true;
         return pin;
+    }
+
+    public void RemovePin(PinData pin)
+    {
+        DestroyPinMarker(pin);
+        m_pins.Remove(pin);
     }
 
     private Sprite GetSprite(PinType type) => m_icons.Find(s => s.m_name == type)?.m_icon;
@@ -92,6 +110,8 @@ public class Minimap : MonoBehaviour
             if (pin.m_uiElement != null) continue;
             GameObject marker = new GameObject("pin", typeof(RectTransform));
             pin.m_uiElement = (RectTransform)marker.transform;
+            float size = m_mode == MapMode.Large ? m_pinSizeLarge : m_pinSizeSmall;
+            pin.m_uiElement.sizeDelta = new Vector2(size, size);
             pin.m_iconElement = marker.AddComponent<Image>();
             pin.m_iconElement.sprite = pin.m_icon;
         }

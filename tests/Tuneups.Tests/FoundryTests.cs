@@ -93,6 +93,13 @@ namespace Tuneups.Tests
                 Assert.Null(Data(far.m_itemData));
                 Assert.Equal("Blacksmithing at the Frost Foundry (BlacksmithingExpanded): on (" + FoundryBlacksmithing.Given +
                     " items given the bonus this session), 1 taken out and not picked up yet", Line("Blacksmithing at the Frost Foundry"));
+
+                ItemDrop late = foundry.Harden();
+                taken.Add(late.m_itemData);
+                EngineLoop.Frames((int)(FoundryBlacksmithing.Window / 0.02f) + 50);
+                Assert.True(Me.Pickup(late.gameObject, false, false));
+                Assert.Null(Data(late.m_itemData));
+                Assert.DoesNotContain(FoundryBlacksmithing.Pending, t => t.Prefab == "SwordNordTest");
             }
             finally { FoundryBlacksmithing.Pending.Clear(); Drop(taken); }
         }
