@@ -118,8 +118,6 @@ namespace Tuneups
         // is swapped for its dulled copy. Whether an item is a pal stone is remembered per item type.
         private static void AfterGetIcon(ItemDrop.ItemData __instance, ref Sprite __result)
         {
-            // After three errors the postfix still runs on every icon but does nothing, and every
-            // icon stays as the game gave it.
             if (__result == null || __instance == null || s_errors >= 3) return;
             try
             {
@@ -141,10 +139,10 @@ namespace Tuneups
             }
             catch (Exception e)
             {
-                // The count stops the fix's own work but leaves the Harmony patch in place.
+                // The third error turns the fix off, so the status line tells why.
                 if (++s_errors >= 3)
                 {
-                    State = "off: it stopped itself after errors (" + e.Message + ")";
+                    TurnOff("it stopped itself after errors (" + e.Message + ")");
                     TuneupsPlugin.Log?.LogWarning("No glow on empty pal stones stopped after errors: " + e.Message +
                         ". Stones keep PortablePals' icons until you restart.");
                 }

@@ -4,10 +4,9 @@ using System.Collections.Generic;
 
 public class Skills
 {
-    // The game's own skills; a mod's skill is a number of its own cast to this type.
+    // The skills by number (none of the game's own is needed here); a mod's skill is a number of its own cast to this type.
     public enum SkillType
     {
-        None = 0,
     }
 
     private readonly Player m_player;

@@ -40,5 +40,14 @@ public class ZDOMan
     // Every object's data, for ZNetScene's loading.
     internal List<ZDO> GetAllZDOs() => new List<ZDO>(m_objectsByID.Values);
 
+    // The objects of one prefab: the game looks a part of the world at a time until true; here it is done at once.
+    public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
+    {
+        int hash = prefab.GetStableHashCode();
+        foreach (ZDO zdo in m_objectsByID.Values) if (zdo.GetPrefab() == hash) zdos.Add(zdo);
+        index = m_objectsBySector.Length;
+        return true;
+    }
+
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
 }

@@ -160,7 +160,8 @@ namespace BlacksmithingExpanded
                     if (!__state.Items.Contains(it)) { item = it; break; }
                 if (item == null) return;
                 bool upgrade = __state.Upgrade != null;
-                if (upgrade && (item.Data().Get<BlacksmithingItemData>() == null || item.Data().Get<BlacksmithingItemData>().level <= 0)) return;
+                BlacksmithingItemData had = item.Data().Get<BlacksmithingItemData>();
+                if (upgrade && (had == null || had.level <= 0)) return;
                 int lvl = Math.Max(GetPlayerBlacksmithingLevel(player), 1);
                 ApplyCraftingBonuses(item, lvl);
                 item.m_durability = item.GetMaxDurability();
