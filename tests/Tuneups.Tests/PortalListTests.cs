@@ -75,7 +75,7 @@ namespace Tuneups.Tests
         public void FriendsAreMarkedAfterTheirNearestPortalOrNamedUnderTheList()
         {
             using World world = Portals();
-            world.Map.m_icons.Add(new Minimap.SpriteData { m_name = Minimap.PinType.Player, m_icon = world.Pin("Alpha").m_icon });
+            world.Map.m_icons.Add(new Minimap.SpriteData { m_name = Minimap.PinType.Player, m_icon = Sprite.Create(new Texture2D(8, 8, TextureFormat.RGBA32, false), new Rect(0f, 0f, 8f, 8f), Vector2.zero, 100f) });
             ZNet net = new GameObject("_ZNet").AddComponent<ZNet>();
             try
             {
