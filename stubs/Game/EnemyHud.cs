@@ -52,7 +52,7 @@ public class EnemyHud : MonoBehaviour
         m_huds.Add(c, hud);
     }
 
-    // Bars of creatures gone, dead or out of sight go; the others show their creature's stars.
+    // Bars of creatures gone, dead or out of sight go; the others show their creature's name and stars.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateHuds(Player player, Sadle sadle, float dt)
     {
@@ -68,6 +68,8 @@ public class EnemyHud : MonoBehaviour
                 if (hud.m_gui != null) Destroy(hud.m_gui);
                 continue;
             }
+            // A shown bar gets its creature's plain name written again each frame; a hidden one is left as it is.
+            if (hud.m_name != null && hud.m_gui != null && hud.m_gui.activeSelf) hud.m_name.text = Localization.instance.Localize(c.m_name);
             int level = c.GetLevel();
             if (hud.m_level2 != null) hud.m_level2.gameObject.SetActive(level == 2);
             if (hud.m_level3 != null) hud.m_level3.gameObject.SetActive(level == 3);

@@ -71,7 +71,9 @@ namespace Tuneups.Tests
             try
             {
                 EngineLoop.Frames(3);
-                Assert.StartsWith("Lv.2 Lv.2 ", hud.transform.Cast<Transform>().First().Find("Name").GetComponent<TMP_Text>().text);
+                string name = hud.transform.Cast<Transform>().First().Find("Name").GetComponent<TMP_Text>().text;
+                Assert.StartsWith("Lv.2 ", name);
+                Assert.EndsWith(" Boar", name);
             }
             finally
             {

@@ -106,7 +106,7 @@ namespace Tuneups.Tests
             world.Portal("Alpha", 0f, 0f, Heightmap.Biome.Meadows);
             world.Portal("Beta", 10f, 0f, Heightmap.Biome.Meadows);
             world.Portal("Cave", 200f, 0f, Heightmap.Biome.BlackForest);
-            world.Portal("Dock", 400f, 0f, Heightmap.Biome.Ocean);
+            world.Portal("Dock", 600f, 0f, Heightmap.Biome.Ocean);
             world.Favorites("Alpha", "Beta", "Cave");
             world.Open();
             return world;
@@ -182,7 +182,7 @@ namespace Tuneups.Tests
         {
             using World world = Three();
             world.Map.m_largeZoom = 0.1f;
-            ZInput.pointerPosition = new Vector2(4000f, 0f);
+            ZInput.pointerPosition = new Vector2(6000f, 0f);
             AccessTools.Method(typeof(Minimap), "RemovePinUnderPointer").Invoke(world.Map, null);
             Assert.EndsWith("|" + world.Keys["Dock"], world.Stored);
             Assert.Contains("right-click on the map near 'Dock' (0 m from the click, TargetPortal reaches 26 m): TargetPortal's favorites"
