@@ -15,7 +15,7 @@ namespace Tuneups
     // (see Find for what is checked).
     internal static class PalStoneIconFix
     {
-        internal const string Guid = "palmodder.valheim.PortablePals";
+        internal const string Guid = "meldurson.valheim.PortablePals";
         internal const string Section = "6 - PortablePals";
         internal const string Key = "No glow on empty stones";
         internal const string Description =

@@ -93,7 +93,7 @@ namespace Tuneups
         internal static bool Find(out string why)
         {
             why = null;
-            Type t = OtherMods.Find("modder.valheim.PortablePals", "PortablePals", "PortablePals.CatchPal");
+            Type t = OtherMods.Find(PalStoneIconFix.Guid, "PortablePals", "PortablePals.CatchPal");
             if (t == null) { why = "PortablePals isn't installed"; return false; }
             MethodInfo save = AccessTools.DeclaredMethod(t, "SaveCreatureToItem", new[] { typeof(Character), typeof(ItemDrop.ItemData) });
             // An instance method with the same signature is rejected, since only the static form

@@ -251,7 +251,7 @@ namespace Tuneups
                     postfix: new HarmonyMethod(typeof(TroughAllFood)
                         .GetMethod(nameof(AfterObjectDB),
                             BindingFlags.Static | BindingFlags.NonPublic)) { priority = Priority.Last,
-                        after = new[] { "sampleauthor.LetMeTameYou" } });
+                        after = new[] { LmtyReload.Guid } });
                 withItems = true;
             }
             catch (Exception e)
@@ -262,7 +262,7 @@ namespace Tuneups
             }
             try
             {
-                var tameList = OtherMods.Find("sampleauthor.LetMeTameYou", "LetMeTameYou",
+                var tameList = OtherMods.Find(LmtyReload.Guid, "LetMeTameYou",
                     "LetMeTameYou.TameManager");
                 var update = tameList != null
                     ? AccessTools.DeclaredMethod(tameList, "UpdatesFromServer", Type.EmptyTypes)
@@ -605,7 +605,7 @@ namespace Tuneups
                 s_lmtyLooked = true;
                 try
                 {
-                    var table = OtherMods.Find("sampleauthor.LetMeTameYou", "LetMeTameYou",
+                    var table = OtherMods.Find(LmtyReload.Guid, "LetMeTameYou",
                         "LetMeTameYou.LetMeTameYou");
                     var entry = table != null ? table.GetNestedType("TameConfig",
                         BindingFlags.Public | BindingFlags.NonPublic) : null;

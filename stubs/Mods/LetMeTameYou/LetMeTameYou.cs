@@ -1,4 +1,4 @@
-// Stands in for the mod LetMeTameYou (GUID sampleauthor.LetMeTameYou): its plugin with the tame list (creature prefab
+// Stands in for the mod LetMeTameYou (GUID meldurson.LetMeTameYou): its plugin with the tame list (creature prefab
 // name -> what it eats to be tamed) and its taming stick's reach setting, the tame list's pass that makes the listed
 // creatures tameable (run when the host's list arrives on a game that joined), and its taming hover text.
 using System.Collections.Generic;
@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace LetMeTameYou
 {
-    [BepInPlugin("sampleauthor.LetMeTameYou", "LetMeTameYou", "1.0.0")]
+    [BepInPlugin("meldurson.LetMeTameYou", "LetMeTameYou", "1.0.0")]
     public class LetMeTameYou : BaseUnityPlugin
     {
         public class TameConfig
