@@ -96,7 +96,5 @@ public class Character : MonoBehaviour, IWaterInteractable
 
     public Transform GetTransform() => transform;
 
-    public int Increment(LiquidType type) => ++m_liquids[(int)type];
-
     public int Decrement(LiquidType type) => --m_liquids[(int)type];
 }

@@ -7,8 +7,6 @@ using UnityEngine;
 
 public class EnvMan : MonoBehaviour
 {
-    public static EnvMan instance;
-
     // The shader values the sky, water and clouds read.
     private static int s_sunDir = "_SunDir".GetStableHashCode();
     private static int s_skyboxSunDir = "_SkyboxSunDir".GetStableHashCode();
@@ -29,8 +27,6 @@ public class EnvMan : MonoBehaviour
     public float m_dayFraction = 0.5f;
 
     private Color m_sunFogColor = Color.white;
-
-    private void Awake() => instance = this;
 
     private void Update()
     {

@@ -8,12 +8,6 @@ public class EnvZone : MonoBehaviour
 
     public string m_environment = "";
 
-    private void OnTriggerStay(Collider collider)
-    {
-        Player player = collider.GetComponentInParent<Player>();
-        if (player != null && player == Player.m_localPlayer) s_triggered = this;
-    }
-
     private void OnTriggerExit(Collider collider)
     {
         if (s_triggered != this) return;

@@ -5,7 +5,5 @@ public interface IWaterInteractable
 {
     Transform GetTransform();
 
-    int Increment(LiquidType type);
-
     int Decrement(LiquidType type);
 }

@@ -9,9 +9,7 @@ public class InventoryGrid : MonoBehaviour
 {
     public enum Modifier
     {
-        Select,
-        Split,
-        Move
+        Select
     }
 
     // The slot each cell gets a copy of: an InventoryElement whose m_amount is its count text. Without one, a plain

@@ -13,7 +13,6 @@ public class ItemDrop : MonoBehaviour, Hoverable
     {
         public enum ItemType
         {
-            None,
             Material,
             Consumable,
             OneHandedWeapon,

@@ -8,14 +8,6 @@ public class LiquidSurface : MonoBehaviour
 
     private readonly List<IWaterInteractable> m_inWater = new List<IWaterInteractable>();
 
-    private void OnTriggerEnter(Collider collider)
-    {
-        IWaterInteractable it = collider.GetComponentInParent<Character>();
-        if (it == null || m_inWater.Contains(it)) return;
-        m_inWater.Add(it);
-        it.Increment(m_liquidType);
-    }
-
     private void OnTriggerExit(Collider collider)
     {
         for (int i = m_inWater.Count - 1; i >= 0; i--)

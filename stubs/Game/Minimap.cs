@@ -18,13 +18,8 @@ public class Minimap : MonoBehaviour
 
     public enum PinType
     {
-        Icon0,
-        Icon1,
-        Icon2,
-        Icon3,
         Icon4,
         Player,
-        None,
     }
 
     public class SpriteData
@@ -36,7 +31,6 @@ public class Minimap : MonoBehaviour
     public class PinData
     {
         public string m_name = "";
-        public PinType m_type;
         public Vector3 m_pos;
         public Sprite m_icon;
         public RectTransform m_uiElement;
@@ -81,7 +75,7 @@ public class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name)
     {
-        PinData pin = new PinData { m_name = name, m_type = type, m_pos = pos, m_icon = GetSprite(type) };
+        PinData pin = new PinData { m_name = name, m_pos = pos, m_icon = GetSprite(type) };
         m_pins.Add(pin);
         m_pinUpdateRequired = true;
         return pin;

@@ -84,13 +84,6 @@ public class Player : Humanoid
         return false;
     }
 
-    // This game's own player from now on.
-    public void SetLocalPlayer()
-    {
-        m_localPlayer = this;
-        ZNet.instance?.SetCharacterID(GetZDOID());
-    }
-
     public long GetPlayerID() => m_playerID;
 
     public float GetSkillLevel(Skills.SkillType skillType) => m_skills.GetSkillLevel(skillType);

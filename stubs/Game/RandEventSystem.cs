@@ -6,8 +6,6 @@ using UnityEngine;
 
 public class RandEventSystem : MonoBehaviour
 {
-    public static RandEventSystem instance;
-
     public struct PlayerEventData
     {
         public Vector3 position;
@@ -17,8 +15,6 @@ public class RandEventSystem : MonoBehaviour
     public static bool s_randomEventNeedsRefresh = true;
 
     public float m_randomEventRange = 96f;
-
-    private void Awake() => instance = this;
 
     public static void SetRandomEventsNeedsRefresh() => s_randomEventNeedsRefresh = true;
 

@@ -3,6 +3,5 @@ using UnityEngine;
 
 public class RandomEvent
 {
-    public string m_name = "";
     public Vector3 m_pos;
 }

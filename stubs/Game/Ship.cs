@@ -8,15 +8,6 @@ public class Ship : MonoBehaviour
 
     private readonly List<Player> m_players = new List<Player>();
 
-    private void OnTriggerEnter(Collider collider)
-    {
-        Player player = collider.GetComponentInParent<Player>();
-        if (player == null || m_players.Contains(player)) return;
-        m_players.Add(player);
-        player.InNumShipVolumes++;
-        if (player == Player.m_localPlayer) s_currentShips.Add(this);
-    }
-
     private void OnTriggerExit(Collider collider)
     {
         Player player = collider.GetComponentInParent<Player>();

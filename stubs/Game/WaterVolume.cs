@@ -12,14 +12,6 @@ public class WaterVolume : MonoBehaviour
 
     private void OnDestroy() => Instances.Remove(this);
 
-    private void OnTriggerEnter(Collider collider)
-    {
-        IWaterInteractable it = collider.GetComponentInParent<Character>();
-        if (it == null || m_inWater.Contains(it)) return;
-        m_inWater.Add(it);
-        it.Increment(LiquidType.Water);
-    }
-
     private void OnTriggerExit(Collider collider)
     {
         IWaterInteractable it = collider.GetComponentInParent<Character>();

@@ -5,8 +5,6 @@ using System.Collections.Generic;
 
 public class ZRoutedRpc
 {
-    public const long Everybody = 0L;
-
     public static ZRoutedRpc instance;
 
     private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();

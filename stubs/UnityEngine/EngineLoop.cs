@@ -18,7 +18,6 @@ namespace UnityEngine
             finally { s_inFrame = false; }
             Time.frameCount++;
             Input.s_down.Clear();
-            Input.s_up.Clear();
         }
 
         private static void RunFrame()
@@ -48,10 +47,9 @@ namespace UnityEngine
             Input.s_held.Add(key);
         }
 
-        // GetKeyUp(key) is true until the end of the next frame.
         public static void Release(KeyCode key)
         {
-            if (Input.s_held.Remove(key)) Input.s_up.Add(key);
+            Input.s_held.Remove(key);
         }
 
         private static bool Runs(MonoBehaviour mb) => !mb.m_destroyed && mb.m_awoken && mb.isActiveAndEnabled;
@@ -84,17 +82,13 @@ namespace UnityEngine
     {
         internal static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-        internal static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
     }
 
     public static class Debug
     {
-        public static void Log(object message) => System.Console.Out.WriteLine(message);
-        public static void LogWarning(object message) => System.Console.Error.WriteLine(message);
         public static void LogError(object message) => System.Console.Error.WriteLine(message);
     }
 }

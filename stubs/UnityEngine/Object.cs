@@ -32,8 +32,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static implicit operator bool(Object o) => !IsNull(o);
-
         public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
 
         public override int GetHashCode() => m_id;

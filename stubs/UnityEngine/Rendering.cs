@@ -145,10 +145,10 @@ namespace UnityEngine
     }
 
     public enum TextureFormat { RGBA32 = 4 }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Clamp }
+    public enum FilterMode { Bilinear }
     public enum RenderTextureFormat { ARGB32 = 0 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
+    public enum RenderTextureReadWrite { sRGB }
 
     public class Texture : Object
     {

@@ -15,7 +15,7 @@ namespace Tuneups.Tests
         private static string[] Prefixes() =>
             Harmony.GetPatchInfo(IsOwner).Prefixes.Select(p => p.PatchMethod.DeclaringType.Name + "." + p.PatchMethod.Name).ToArray();
 
-        private static ZNetView View(string name, long owner = 0)
+        internal static ZNetView View(string name, long owner = 0)
         {
             var view = new GameObject(name).AddComponent<ZNetView>();
             if (owner != 0) view.GetZDO().SetOwner(owner);
@@ -90,7 +90,6 @@ namespace Tuneups.Tests
             MethodInfo Shape(string name) => AccessTools.Method(typeof(BackpacksTests), name);
             var madeFor = AccessTools.Method(typeof(AdventureBackpacks.Patches.ContainerPatches.ZNetViewIsOwnerPatch), "Prefix");
 
-            Assert.True(AdventureBackpacksFix.LooksLike(madeFor, true, out _));
             Assert.False(AdventureBackpacksFix.SkipsNetworkObjects(madeFor));
             Assert.True(AdventureBackpacksFix.SkipsNetworkObjects(Shape(nameof(NotNeeded))));
             Assert.False(AdventureBackpacksFix.LooksLike(madeFor, false, out string diff));

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection.Emit;
-using BetterUI;
 using BetterUI.GameClasses;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -12,32 +10,19 @@ namespace Tuneups.Tests
 {
     public class BetterUITests
     {
-        private static ZNetView View(string name, long owner)
-        {
-            var view = new GameObject(name).AddComponent<ZNetView>();
-            view.GetZDO().SetOwner(owner);
-            return view;
-        }
-
         [Fact]
         public void CookingTimeShowsOnAStationAnotherGameRuns()
         {
             Started.Plugin();
-            var raw = new GameObject("RawMeat").AddComponent<ItemDrop>();
-            var station = new GameObject("piece_cookingstation");
-            station.SetActive(false);
-            station.AddComponent<ZNetView>();
-            var cooking = station.AddComponent<CookingStation>();
-            cooking.m_slots = new[] { new GameObject("slot0").transform };
-            cooking.m_conversion.Add(new CookingStation.ItemConversion { m_from = raw, m_cookTime = 25f });
-            station.SetActive(true);
-            Player.m_localPlayer.GetInventory().AddItem(new ItemDrop.ItemData { m_dropPrefab = raw.gameObject });
+            using var kitchen = new GameFixesTests.Kitchen(new Vector3(3f, 0f, 0f), 1);
+            CookingStation cooking = kitchen.Station;
+            Player.m_localPlayer.GetInventory().AddItem(new ItemDrop.ItemData { m_dropPrefab = kitchen.Raw });
             try
             {
                 Assert.True(cooking.Interact(Player.m_localPlayer, false, false));
                 EngineLoop.Frames(50);
-                station.GetComponent<ZNetView>().GetZDO().SetOwner(2);
-                Assert.Contains("\nRawMeat: 24s left", cooking.GetHoverText());
+                cooking.GetComponent<ZNetView>().GetZDO().SetOwner(2);
+                Assert.Contains("\nRawMeat: 29s left", cooking.GetHoverText());
                 List<string> status = Started.Run("tuneups");
                 Assert.Contains(status, l => l.StartsWith("Cooking time on every station (BetterUI): on (shown ") &&
                                              l.EndsWith(" times for stations another game runs)"));
@@ -46,42 +31,7 @@ namespace Tuneups.Tests
                 TuneupsPlugin.CookTime.Value = false;
                 Assert.DoesNotContain("left", cooking.GetHoverText());
             }
-            finally
-            {
-                TuneupsPlugin.CookTime.Value = true;
-                Object.Destroy(cooking.m_slots[0].gameObject);
-                Object.Destroy(station);
-                Object.Destroy(raw.gameObject);
-            }
-        }
-
-        [Fact]
-        public void BetterUIsEnemyHudStillPutsTheLevelInFront()
-        {
-            Started.Plugin();
-            var template = new GameObject("hud", typeof(RectTransform));
-            new GameObject("Name", typeof(RectTransform)).AddComponent<TextMeshProUGUI>().transform.SetParent(template.transform, false);
-            var hud = new GameObject("EnemyHud").AddComponent<EnemyHud>();
-            hud.m_baseHud = template;
-            var boar = new GameObject("Boar").AddComponent<Character>();
-            boar.m_name = "Boar";
-            boar.m_level = 2;
-            boar.transform.position = new Vector3(3f, 0f, 0f);
-            Main.enemyLevelStyle.Value = 1;
-            try
-            {
-                EngineLoop.Frames(3);
-                string name = hud.transform.Cast<Transform>().First().Find("Name").GetComponent<TMP_Text>().text;
-                Assert.StartsWith("Lv.2 ", name);
-                Assert.EndsWith(" Boar", name);
-            }
-            finally
-            {
-                Main.enemyLevelStyle.Value = 0;
-                Object.Destroy(boar.gameObject);
-                Object.Destroy(hud.gameObject);
-                Object.Destroy(template);
-            }
+            finally { TuneupsPlugin.CookTime.Value = true; }
         }
 
         [Fact]
@@ -91,7 +41,7 @@ namespace Tuneups.Tests
             ZNetView.m_forceDisableInit = true;
             ZNetView invalid = new GameObject("Stone").AddComponent<ZNetView>();
             ZNetView.m_forceDisableInit = false;
-            ZNetView remote = View("Remote", 2), ours = View("Ours", ZDOMan.GetSessionID());
+            ZNetView remote = BackpacksTests.View("Remote", 2), ours = BackpacksTests.View("Ours");
             int shown = BetterUICookTimeFix.Shown;
             try
             {

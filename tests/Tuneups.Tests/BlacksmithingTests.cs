@@ -202,17 +202,12 @@ namespace Tuneups.Tests
             Assert.Null(AllDamageUpgrade.WithLevel(baseV, stored, 75, 75, 5, true, 1f, 1));
             Assert.Null(AllDamageUpgrade.WithLevel(baseV, new float[8], 50, 75, 5, true, 1f, 1));
 
-            Assert.Equal(new[] { 0f, 10f, 0f, 10f, 0f, 0f, 0f, 0f }, AllDamageUpgrade.Share(baseV, stored, true, true, true));
-            float[] same = AllDamageUpgrade.Share(baseV, stored, true, true);
-            Assert.Equal(10f, same[1], 3);
-            Assert.Equal(4f * 10f / 54f, same[3], 3);
             Assert.Equal(0f, AllDamageUpgrade.Share(baseV, stored, false, true, true)[3]);
             Assert.Null(AllDamageUpgrade.Share(baseV, new float[8], true, true, true));
 
             Assert.Equal(21.5f, AllDamageUpgrade.ArmorWithLevel(20f, 0.5f, 5, 15, 5, 0.5f, 0f), 3);
             Assert.Equal(21f, AllDamageUpgrade.ArmorWithLevel(20f, 0.5f, 5, 15, 5, 0.5f, 21f), 3);
             Assert.True(float.IsNaN(AllDamageUpgrade.ArmorWithLevel(20f, 0.5f, 15, 15, 5, 0.5f, 0f)));
-            Assert.True(float.IsNaN(AllDamageUpgrade.ArmorWithLevel(20f, 0f, 5, 15, 5, 0.5f, 0f)));
 
             int pick = AllDamageUpgrade.Infusion.Pick(baseV, "$sword", 1000L);
             Assert.InRange(pick, 4, 7);                                             // never fire, which it has

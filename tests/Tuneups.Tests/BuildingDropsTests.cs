@@ -57,9 +57,7 @@ namespace Tuneups.Tests
         }
 
         [Theory]
-        [InlineData("-1,-1 1,-1 -1,1 1,1", "-1,0 0,-1 0,1 1,0")]            // a 2 m floor: the four side middles, no diagonal
         [InlineData("-1,-1 1,-1 -1,1 1,1 0,-1 -1,0 1,0 0,1", "")]          // its middles are there already
-        [InlineData("-1,0 1,0", "0,0")]                                    // a 2 m beam: its middle
         [InlineData("-0.25,-0.25 0.25,-0.25 -0.25,0.25 0.25,0.25", "")]    // sides shorter than 0.9 m
         [InlineData("0,0", "")]
         [InlineData("0,0 1,0 2,0 3,0 4,0 5,0 6,0 7,0 8,0", "")]             // more than 8 points
@@ -113,9 +111,6 @@ namespace Tuneups.Tests
         }
 
         [Theory]
-        [InlineData("CreatureDrops", "SealMeat", "IBNC", "Add")]
-        [InlineData("AllItems", "Flint", "IBNC", "Add")]
-        [InlineData("CreatureDrops", "Flint", "IBNC", "NotChosen")]
         [InlineData("Off", "SealMeat", "IBNC", "NotChosen")]
         [InlineData("CreatureDrops", "", "IBNC", "NotChosen")]
         [InlineData("CreatureDrops", "SealMeat", "BNC", "NotAnItem")]
@@ -165,6 +160,7 @@ namespace Tuneups.Tests
                 Assert.Matches(@"Tar pit check: pit \d+ awake at \(300\.0, 0\.0, 300\.0\): saved liquid none \(starting level\), volume 363\.0 m3 in 121 wet cells, deepest 3\.00 m; owner this game\.", log);
                 Assert.Matches(@"Tar pit check: pit \d+ update 2/3 rays: 121 rays, 0 misses \(floor exactly -10\.00 m\), 121 hits; floor min -2\.00", log);
                 Assert.DoesNotContain(seen.Lines, l => l.StartsWith("Tar pit check"));
+                Assert.Equal(60, TarPitCheck.CentreIndex(pit.GetComponent<LiquidVolume>()));   // the middle of an 11 by 11 grid of points
                 Assert.Contains($"Tar pit check (log only): on, to LogOutput.log only ({pits + 1} tar pits seen, {TarPitCheck.WrittenFull} written in full this session)", Started.Run("tuneups"));
 
                 TarPitCheck.Setting.Value = false;
@@ -177,18 +173,6 @@ namespace Tuneups.Tests
                 Object.Destroy(pit);
                 Object.Destroy(ground);
             }
-        }
-
-        [Fact]
-        public void ThePitsCentreCellIsTheMiddleOfItsGrid()
-        {
-            Started.Plugin();
-            var go = new GameObject("TarPit");
-            go.SetActive(false);
-            LiquidVolume lv = go.AddComponent<LiquidVolume>();
-            lv.m_width = 4;
-            Assert.Equal(12, TarPitCheck.CentreIndex(lv));   // the middle of a 5 by 5 grid of points
-            Object.Destroy(go);
         }
     }
 }

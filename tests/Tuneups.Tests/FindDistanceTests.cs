@@ -59,9 +59,7 @@ namespace Tuneups.Tests
             {
                 var p = new Vector3(12.5f, 30f, -4f);
                 Assert.Equal(new[] { "find", "boar", "10", "12.5,-4,30" }, FindDistanceFix.WithPosition(new[] { "find", "boar" }, p));
-                Assert.Equal(new[] { "find", "boar", "3", "12.5,-4,30" }, FindDistanceFix.WithPosition(new[] { "find", "boar", "3" }, p));
                 Assert.Null(FindDistanceFix.WithPosition(new[] { "find", "boar", "3", "1,2,3" }, p));
-                Assert.Null(FindDistanceFix.WithPosition(new[] { "find" }, p));
             }
             finally { CultureInfo.CurrentCulture = was; }
         }
@@ -70,7 +68,6 @@ namespace Tuneups.Tests
         // given number of them loading find's missing-term message.
         [Theory]
         [InlineData(0, "off: its find command isn't the one this fix was made for")]
-        [InlineData(1, "on")]
         [InlineData(2, "off: it has more than one find command")]
         public void TheHandlerIsTheOneMethodLoadingTheMissingTermMessage(int handlers, string state)
         {

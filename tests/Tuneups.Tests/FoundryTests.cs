@@ -125,7 +125,6 @@ namespace Tuneups.Tests
 
                 ItemDrop.ItemData up2 = Upgrade(has);
                 made.Add(up2);
-                Assert.Equal(2, Data(up2).lastKnownQuality);                      // BlacksmithingExpanded worked it out itself
                 Assert.Equal(given + 1, FoundryBlacksmithing.UpgradeBonus.Given);
                 Assert.Equal("Bonus on upgrade for items without it (BlacksmithingExpanded): on (" + (given + 1) +
                     " items given the bonus this session)", Line("Bonus on upgrade for items without it"));

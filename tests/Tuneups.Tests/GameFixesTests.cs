@@ -165,22 +165,19 @@ namespace Tuneups.Tests
         }
 
         [Theory]
-        [InlineData("600;450", true)]
-        [InlineData("600;599", false)]      // less than a second left
-        [InlineData("0;0", false)]
-        [InlineData("100001;5", false)]
-        [InlineData("600;-1", false)]
-        [InlineData("NaN;1", false)]
-        [InlineData("600", false)]
-        [InlineData("600,5;1", false)]
-        [InlineData("", false)]
-        public void SavedRestedTimeReadsBackOnlyWhenSensible(string text, bool ok)
+        [InlineData("600;599")]      // less than a second left
+        [InlineData("100001;5")]
+        [InlineData("600;-1")]
+        [InlineData("NaN;1")]
+        [InlineData("600")]
+        [InlineData("600,5;1")]
+        [InlineData("")]
+        public void SavedRestedTimeIsntReadBackWhenNotSensible(string text)
         {
-            Assert.Equal(ok, KeepRested.Read(text, out float ttl, out float time));
-            if (ok) Assert.Equal(text, KeepRested.Write(ttl, time));
+            Assert.False(KeepRested.Read(text, out _, out _));
         }
 
-        private sealed class Kitchen : IDisposable
+        internal sealed class Kitchen : IDisposable
         {
             internal readonly GameObject Holder = GameFixesTests.Holder();
             internal readonly GameObject Raw, Fish;

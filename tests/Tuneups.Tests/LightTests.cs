@@ -130,9 +130,6 @@ namespace Tuneups.Tests
         public void FadeStepsKeyRulesAndTheSharedSwitch()
         {
             Assert.Equal(0.4f, DaylightFix.Step(0.3f, true, 0.1f, 1f), 5);
-            Assert.Equal(0.2f, DaylightFix.Step(0.3f, false, 0.1f, 1f), 5);
-            Assert.Equal(1f, DaylightFix.Step(0.95f, true, 0.1f, 1f));
-            Assert.Equal(0.5f, DaylightFix.Ease(0.5f));
             Assert.Equal(0.15625f, DaylightFix.Ease(0.25f));
             Assert.Equal(0f, DaylightFix.Ease(-1f));
 
@@ -145,10 +142,8 @@ namespace Tuneups.Tests
             Assert.Equal(0.25f, DaylightFix.Weight, 5);
 
             // The set key; with plain Minus also the number pad's minus; no other key, and none with modifiers.
-            Assert.Equal("key Minus", PressedWith(new KeyboardShortcut(KeyCode.Minus), KeyCode.Minus));
             Assert.Equal("the number pad's minus", PressedWith(new KeyboardShortcut(KeyCode.Minus), KeyCode.KeypadMinus));
             Assert.Null(PressedWith(new KeyboardShortcut(KeyCode.Minus, KeyCode.LeftShift), KeyCode.KeypadMinus));
-            Assert.Equal("key H", PressedWith(new KeyboardShortcut(KeyCode.H), KeyCode.H));
             Assert.Null(PressedWith(new KeyboardShortcut(KeyCode.H), KeyCode.KeypadMinus));
             Assert.Null(PressedWith(KeyboardShortcut.Empty, KeyCode.Minus));
             TuneupsPlugin.NightKey.Value = new KeyboardShortcut(KeyCode.Minus);

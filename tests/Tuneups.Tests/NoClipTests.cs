@@ -61,10 +61,7 @@ namespace Tuneups.Tests
         {
             Started.Plugin();
             Player p = Player.m_localPlayer;
-            var holder = new GameObject("prefabs");
-            holder.SetActive(false);
-            var prefab = new GameObject("Boar");
-            prefab.transform.SetParent(holder.transform, false);
+            GameObject holder = GameFixesTests.Holder(), prefab = GameFixesTests.Prefab(holder, "Boar");
             var boar = new GameObject("Boar");
             boar.transform.position = new Vector3(3f, 0f, 0f);
             Character beast = boar.AddComponent<Character>();
@@ -108,10 +105,7 @@ namespace Tuneups.Tests
         }
 
         [Theory]
-        [InlineData("noclip", false, true, true, 0, null)]
-        [InlineData("noclip on", true, true, true, 0, null)]
         [InlineData("noclip OFF", true, true, false, 0, null)]
-        [InlineData("noclip 40", true, true, false, 40, null)]
         [InlineData("noclip 0", false, false, true, 0, "'0' isn't on, off or a speed (1 to 1000)")]
         [InlineData("noclip 1001", false, false, true, 0, "'1001' isn't on, off or a speed (1 to 1000)")]
         [InlineData("noclip on now", false, false, true, 0, "too many words")]

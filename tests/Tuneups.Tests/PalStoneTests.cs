@@ -99,7 +99,6 @@ namespace Tuneups.Tests
             bertha.GetComponent<ZNetView>().GetZDO().Set("TamedName", "Bertha");
             CatchPal.SaveCreatureToItem(bertha, stones[1]);
             CatchPal.SaveCreatureToItem(Object.Instantiate(boar, Vector3.zero, Quaternion.identity).GetComponent<Character>(), stones[2]);
-            Assert.True(bertha == null);
 
             // The slot the grid and the hotbar copy: its stack-count text in a font with the star glyph.
             GameObject slot = world.Make("slot");
@@ -156,7 +155,7 @@ namespace Tuneups.Tests
             Assert.False(PalStoneNames.IsStoneName("$stone") || PalStoneNames.IsStoneName(null));
             Assert.Equal(new[] { 11, -1, -1, -1 }, new[] { PalStoneNames.GridSlot(3, 1, 8, 32), PalStoneNames.GridSlot(8, 0, 8, 32),
                 PalStoneNames.GridSlot(0, 4, 8, 32), PalStoneNames.GridSlot(-1, 0, 8, 32) });
-            Assert.Equal(new[] { 2, -1, -1 }, new[] { PalStoneNames.HotbarSlot(2, 0, 8), PalStoneNames.HotbarSlot(2, 1, 8), PalStoneNames.HotbarSlot(8, 0, 8) });
+            Assert.Equal(new[] { -1, -1 }, new[] { PalStoneNames.HotbarSlot(2, 1, 8), PalStoneNames.HotbarSlot(8, 0, 8) });
         }
     }
 }

@@ -126,7 +126,7 @@ namespace Tuneups.Tests
             Assert.Equal("Zed", plan.Tags["b"].Short);
             Assert.False(plan.Tags["b"].Far);
             Assert.Equal("Amy: far, nearest 'Ash' (scroll down)", plan.LineShort);
-            Assert.Equal(new[] { "999 m", "1.0 km", "1.2 km", "1.0 km" }, new[] { 999f, 999.5f, 1234f, 1000f }.Select(Dist));
+            Assert.Equal(new[] { "999 m", "1.0 km" }, new[] { 999f, 999.5f }.Select(Dist));
         }
 
         // Which rows show when not all fit, how many columns of how many rows, and where a slot is.

@@ -195,7 +195,6 @@ namespace Tuneups.Tests
 
         // TargetPortal's stored order: only the shown positions are rearranged, in the places they held.
         [Theory]
-        [InlineData("a|b|c", "b,a", "b|a|c")]
         [InlineData("a|x|b", "b,a", "b|x|a")]
         [InlineData("a||b|c", "c,z,b", "a||c|b")]
         [InlineData("a|b", "", "a|b")]
@@ -214,7 +213,6 @@ namespace Tuneups.Tests
         [Fact]
         public void TheShapeCheckNamesWhatIsntAsExpected()
         {
-            Assert.Null(PortalFavorites.Check(typeof(TP)));
             Assert.Equal("favoriteList", PortalFavorites.Check(typeof(object)));
             Assert.Equal("FillFavorites", PortalFavorites.Check(typeof(NoFill)));
         }

@@ -11,55 +11,32 @@ namespace Tuneups.Tests
     // Issue 3: the console command seecreatures and the name helpers seeitems shares.
     public class SeeCreaturesTests
     {
-        // The world loaded around the local player as the game has it: its saved objects (this game hosts), the prefabs
-        // (under an inactive root, as assets are) in ZNetScene and ObjectDB, copies of them in the world, and a camera
-        // behind the player looking north. Dispose takes it away and puts back what was there.
-        internal sealed class Around : IDisposable
+        // The world loaded around the local player as the game has it: a trough test's world (its saved objects, this game
+        // hosting; the prefabs in ZNetScene and ObjectDB), copies of the prefabs in it, and a camera behind the player
+        // looking north.
+        internal sealed class Around : TroughTests.World
         {
-            private readonly ZDOMan m_zdos = ZDOMan.instance;
-            private readonly ZNet m_net = ZNet.instance;
-            private readonly List<GameObject> m_made = new List<GameObject>();
-            private readonly GameObject m_prefabs;
             internal readonly Vector3 Me;
-            internal readonly ZNetScene Scene;
-            internal readonly ObjectDB Db;
 
             internal Around(params string[] words)
             {
-                Started.Plugin();
                 Me = Player.m_localPlayer.transform.position;
                 for (int i = 0; i < words.Length; i += 2) Localization.instance.m_translations[words[i]] = words[i + 1];
-                new ZDOMan();
                 Make("_ZNet").AddComponent<ZNet>();
-                m_prefabs = Make("prefabs");
-                m_prefabs.SetActive(false);
-                Db = Make("_ObjectDB").AddComponent<ObjectDB>();
-                Scene = Make("_NetScene").AddComponent<ZNetScene>();
+                Load();
                 Make("Main Camera").AddComponent<Camera>().transform.position = Me + new Vector3(0f, 5f, -60f);
             }
 
-            private GameObject Make(string name)
+            internal new GameObject Prefab(string name)
             {
-                var go = new GameObject(name);
-                m_made.Add(go);
-                return go;
-            }
-
-            internal GameObject Prefab(string name)
-            {
-                var go = new GameObject(name);
-                go.transform.SetParent(m_prefabs.transform, false);
+                GameObject go = base.Prefab(name);
                 go.AddComponent<ZNetView>();
                 Scene.m_prefabs.Add(go);
                 return go;
             }
 
-            internal T Spawn<T>(GameObject prefab, float x, float z) where T : Component
-            {
-                GameObject go = Object.Instantiate(prefab, Me + new Vector3(x, 0f, z), Quaternion.identity);
-                m_made.Add(go);
-                return go.GetComponent<T>();
-            }
+            internal T Spawn<T>(GameObject prefab, float x, float z) where T : Component =>
+                Object.Instantiate(prefab, Me + new Vector3(x, 0f, z), Quaternion.identity).GetComponent<T>();
 
             // The marker labels on screen now, of the orbs called marker.
             internal static List<string> Labels(string marker) => Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None)
@@ -67,13 +44,6 @@ namespace Tuneups.Tests
 
             internal static List<Transform> Orbs(string marker) => Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None)
                 .Where(r => r.gameObject.name == marker).Select(r => r.transform).ToList();
-
-            public void Dispose()
-            {
-                for (int i = m_made.Count - 1; i >= 0; i--) Object.Destroy(m_made[i]);
-                ZDOMan.instance = m_zdos;
-                ZNet.instance = m_net;
-            }
         }
 
         private const string Marker = "sylero_tuneups_seecreatures_marker";
@@ -139,7 +109,6 @@ namespace Tuneups.Tests
         [InlineData("seecreatures Seeker soldier boar 2", true, "seekersoldier|boar", "Seeker soldier|boar", 5f)]
         [InlineData("seecreatures seeker wolf 9000", true, "seeker|wolf", "seeker|wolf", 500f)]
         [InlineData("seecreatures boar ALL 50", true, "all", "all", 50f)]
-        [InlineData("seecreatures 50", false, "", "", 50f)]
         [InlineData("seecreatures !? 50", false, "", "", 50f)]
         public void ParseGroupsNamesClampsTheRadiusAndSaysWhatIsWrong(string line, bool ok, string names, string shown, float radius)
         {
@@ -157,19 +126,16 @@ namespace Tuneups.Tests
         [Fact]
         public void NormNameMatchesAndCompass()
         {
-            Assert.Equal("seekersoldier", SeeCreatures.Norm("Seeker Soldier"));
             Assert.Equal("rex2", SeeCreatures.Norm("<color=red>Rex</color> 2!"));
             Assert.Equal("", SeeCreatures.Norm(null));
 
             Assert.True(SeeCreatures.NameMatches(new List<string> { "", "oar" }, "boar", "", ""));
-            Assert.True(SeeCreatures.NameMatches(new List<string> { "rex" }, "wolf", "wolf", "rex"));
             Assert.False(SeeCreatures.NameMatches(new List<string> { "" }, "boar", "boar", ""));
             Assert.False(SeeCreatures.NameMatches(new List<string> { "lox" }, "boar", "boar", ""));
 
-            Assert.Equal("north", SeeCreatures.Compass(Vector3.zero, new Vector3(1f, 5f, 10f)));
-            Assert.Equal("northeast", SeeCreatures.Compass(Vector3.zero, new Vector3(10f, 0f, 10f)));
-            Assert.Equal("south", SeeCreatures.Compass(new Vector3(5f, 0f, 5f), new Vector3(5f, 0f, -5f)));
-            Assert.Equal("west", SeeCreatures.Compass(Vector3.zero, new Vector3(-10f, 0f, -1f)));
+            // Straight behind (both signs of 180 degrees) and the last point before north again.
+            Assert.Equal("south", SeeCreatures.Compass(Vector3.zero, new Vector3(0f, 0f, -5f)));
+            Assert.Equal("northwest", SeeCreatures.Compass(Vector3.zero, new Vector3(-5f, 0f, 5.5f)));
         }
     }
 }

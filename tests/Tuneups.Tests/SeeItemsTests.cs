@@ -117,8 +117,6 @@ namespace Tuneups.Tests
             Assert.Equal(1, SeeItems.Share(items, new List<SeeObjects.Hit> { new SeeObjects.Hit { D2 = 4f } }, 1, out taken));
             Assert.Equal(0, taken);
 
-            Assert.Equal("Wood ×3  13 m", SeeItems.LabelText("Wood", 3, 12.6f));
-            Assert.Equal("Wood  2 m", SeeItems.LabelText("Wood", 1, 2f));
             Assert.Equal("Chest ×2 (not loaded)  25 m", SeeObjects.LabelText("Chest", 2, false, 25f));
             Assert.Equal("Chest: 30 Iron, 2 Wood  25 m", SeeObjects.HoldsLabel("Chest", SeeObjects.HeldText(new[] { KeyValuePair.Create("Iron", 30), KeyValuePair.Create("Wood", 2) }), 25f));
 

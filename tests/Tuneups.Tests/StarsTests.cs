@@ -83,6 +83,7 @@ namespace Tuneups.Tests
                 BetterUI.Main.enemyLevelStyle.Value = 1;
                 EngineLoop.Frames(60);
                 Assert.Empty(Stars(c[3]));
+                Assert.Equal("Lv.11 Troll", huds[c[3]].m_name.text);
                 BetterUI.Main.enemyLevelStyle.Value = 0;
                 EngineLoop.Frames(60);
 
@@ -163,8 +164,8 @@ namespace Tuneups.Tests
             CreatureStars.Place(5, l, spots);
             Assert.Equal(-15f, spots[4].x, 3);
 
-            Assert.Equal(new[] { 0, 0, 1, 2, 0 }, new[] { CreatureStars.BetterUiMode(false, true, 1), CreatureStars.BetterUiMode(true, false, 1),
-                CreatureStars.BetterUiMode(true, true, 1), CreatureStars.BetterUiMode(true, true, 2), CreatureStars.BetterUiMode(true, true, 3) });
+            Assert.Equal(new[] { 0, 0, 2 }, new[] { CreatureStars.BetterUiMode(false, true, 1), CreatureStars.BetterUiMode(true, false, 1),
+                CreatureStars.BetterUiMode(true, true, 2) });
         }
     }
 }

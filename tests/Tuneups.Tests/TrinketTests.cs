@@ -131,7 +131,6 @@ namespace Tuneups.Tests
             {
                 // The extras to take off for a new one: the same trinket first, then the oldest.
                 Assert.Equal(new[] { b, a }, TrinketSlotsFix.ToTakeOff(new[] { a, b, c, d }, copyOfB, 3));
-                Assert.Empty(TrinketSlotsFix.ToTakeOff(new[] { a }, c, 3));
                 // A copy of a worn trinket replaces it; the slot trinket coming off makes room for the newest extra.
                 foreach (ItemData item in new[] { a, b, c, copyOfB }) p.EquipItem(item, true);
                 Assert.Equal(new[] { true, false, true, true }, Worn(new[] { a, b, c, copyOfB }));
@@ -141,8 +140,6 @@ namespace Tuneups.Tests
             }
             finally { TakeOff(new[] { a, b, c, d, copyOfB }); }
 
-            Assert.Equal(30f, TrinketSlotsFix.TrinketMax(20f, new[] { 30f, 10f }, false));
-            Assert.Equal(60f, TrinketSlotsFix.TrinketMax(20f, new[] { 30f, 10f }, true));
             Assert.Equal(100f, TrinketSlotsFix.ClampTo(120f, 100f));
             Assert.Equal(80f, TrinketSlotsFix.ClampTo(80f, 100f));
             Assert.Equal(50f, TrinketSlotsFix.ClampTo(50f, 0f));

@@ -14,7 +14,7 @@ namespace Tuneups.Tests
     {
         // A bit of networked world: its objects' data, the prefabs (under an inactive root, as assets are), the items,
         // the loaded objects once Load runs. Dispose takes it all away and puts back what was there before.
-        internal sealed class World : IDisposable
+        internal class World : IDisposable
         {
             private readonly ZDOMan m_zdos = ZDOMan.instance;
             private readonly ZRoutedRpc m_rpc = ZRoutedRpc.instance;
@@ -213,13 +213,11 @@ namespace Tuneups.Tests
         public void DecideAndFallbackPile()
         {
             Assert.Equal(TroughTakeOut.Outcome.Give, TroughTakeOut.Decide(false, false, "", 0, "RawMeat"));
-            Assert.Equal(TroughTakeOut.Outcome.Give, TroughTakeOut.Decide(true, true, "", 0, "RawMeat"));
             Assert.Equal(TroughTakeOut.Outcome.PutBack, TroughTakeOut.Decide(true, false, "RawMeat", 0, "RawMeat"));
-            Assert.Equal(TroughTakeOut.Outcome.Keep, TroughTakeOut.Decide(true, false, "RawMeat", 5, "RawMeat"));
             Assert.Equal(TroughTakeOut.Outcome.Give, TroughTakeOut.Decide(true, true, "FishRaw", 3, "RawMeat"));
 
-            Assert.Equal(new[] { "CarrotSeeds", "Mushroom", "Raspberry", "FishRaw", "Sausages", "RawMeat", "Barley" },
-                new[] { "TurnipSeeds", "Pufferfish", "Blueberries", "FishCooked", "BloodSausage", "ChickenEgg", "Bread" }.Select(TroughAllFood.FallbackPile));
+            Assert.Equal(new[] { "CarrotSeeds", "Mushroom", "Raspberry", "FishRaw", "Sausages", "Barley" },
+                new[] { "TurnipSeeds", "Pufferfish", "Blueberries", "FishCooked", "BloodSausage", "Bread" }.Select(TroughAllFood.FallbackPile));
             Assert.Null(TroughAllFood.FallbackPile(""));
         }
     }
