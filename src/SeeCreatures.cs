@@ -488,30 +488,10 @@ namespace Tuneups
                 {
                     s_gone.Add(c);
                 }
-                else if (cam == null)
-                {
-                    if (m.Label != null && m.Label.activeSelf) m.Label.SetActive(false);
-                }
                 else
                 {
-                    Vector3 at = c.transform.position + Vector3.up * Lift;
-                    // The same sizing as seeitems': about the same size on screen from 6 m out.
-                    float size = Math.Max(0.12f, Vector3.Distance(cam.transform.position, at) * 0.02f);
-                    Vector3 orbAt = at + Vector3.up * (0.25f + size * 0.5f);
-                    if (m.OrbT != null)
-                    {
-                        m.OrbT.position = orbAt;
-                        m.OrbT.rotation = cam.transform.rotation;
-                        m.OrbT.localScale = new Vector3(size, size, size);
-                    }
-                    if (m.Label != null)
-                    {
-                        Vector3 screen = Utils.WorldToScreenPointScaled(cam, orbAt + Vector3.up * (size * 0.55f));
-                        // Behind the camera (z at or below 0) the label is hidden, not mirrored.
-                        bool inFront = screen.z > 0f;
-                        if (m.Label.activeSelf != inFront) m.Label.SetActive(inFront);
-                        if (inFront) m.LabelT.position = screen;
-                    }
+                    // The same placing as seeitems' objects, with the orb higher over a creature.
+                    SeeObjects.Place(m, cam, c.transform.position + Vector3.up * (Lift - SeeObjects.LiftObject));
                 }
             }
             foreach (Character c in s_gone) Release(c);

@@ -955,7 +955,7 @@ namespace Tuneups
         }
 
         /// <summary>Places one object marker above its object, its name just above the orb.</summary>
-        private static void Place(SeeCreatures.Marker m, Camera cam, Vector3 at)
+        internal static void Place(SeeCreatures.Marker m, Camera cam, Vector3 at)
         {
             // With no camera the label is hidden and the orb left where it was.
             if (cam == null) { if (m.Label != null && m.Label.activeSelf) { m.Label.SetActive(false); } return; }

@@ -130,18 +130,11 @@ namespace Tuneups.Tests
             Assert.Equal(verdict, FloatingDrops.Decide(Enum.Parse<FloatingDrops.Choice>(mode), new[] { "SealMeat" }, c).ToString());
         }
 
-        private sealed class Seen : ILogListener
-        {
-            internal readonly List<string> Lines = new List<string>();
-            public void LogEvent(object sender, LogEventArgs e) => Lines.Add(e.Data.ToString());
-            public void Dispose() { }
-        }
-
         [Fact]
         public void TarPitUpdatesGoToTheLogFileOnly()
         {
             Started.Plugin();
-            var seen = new Seen();
+            var seen = new PluginTests.Seen();
             Logger.Listeners.Add(seen);
             var ground = new GameObject("terrain") { layer = LayerMask.NameToLayer("terrain") };
             ground.transform.position = new Vector3(300f, -2f, 300f);

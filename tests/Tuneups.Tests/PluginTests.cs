@@ -21,7 +21,7 @@ namespace Tuneups.Tests
             Assert.Matches(@"Tuneups 1\.1\.16 loaded: \d+ tweaks on, \d+ off \(details in LogOutput\.log\)\.", Started.Log());
         }
 
-        private sealed class Seen : ILogListener
+        internal sealed class Seen : ILogListener
         {
             internal readonly List<string> Lines = new List<string>();
             public void LogEvent(object sender, LogEventArgs e) => Lines.Add(e.Data.ToString());
