@@ -1,8 +1,8 @@
 // The start: does for the plugin what BepInEx and the game do, and no more. BepInEx's part: the log listeners
 // (console and BepInEx/LogOutput.log), the config folder (BepInEx/config) under the working folder, and the
 // chainloader over the plugin assemblies beside this program. The game's part: its console from the start,
-// the frame loop, and the bare world (a local player). Each line read from standard input is run as a command
-// of the game's console; `exit` or the end of input ends it.
+// the frame loop, and the bare world (one this game hosts, and a local player). Each line read from standard
+// input is run as a command of the game's console; `exit` or the end of input ends it.
 using System;
 using System.IO;
 using BepInEx;
@@ -30,7 +30,11 @@ public static class Host
         Chainloader.Start(AppContext.BaseDirectory);
         EngineLoop.Frames(3);
 
-        // The bare world: a local player standing at the middle of the world.
+        // The bare world: one this game hosts (its network session, objects' data and scene, with no prefabs or
+        // objects), and a local player standing at the middle of the world.
+        new GameObject("_ZNet").AddComponent<ZNet>();
+        new ZDOMan();
+        new GameObject("_NetScene").AddComponent<ZNetScene>();
         var player = new GameObject("Player").AddComponent<Player>();
         Player.m_localPlayer = player;
         EngineLoop.Frames(3);
