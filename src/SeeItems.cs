@@ -810,7 +810,7 @@ namespace Tuneups
         {
             Color colour = Colour();
             // Orbs share one material, so this recolours them all. The label texts are set one by
-            // one, pooled ones included.
+            // one, pooled ones and those lent to SeeObjects included.
             if ((UnityEngine.Object)s_material != (UnityEngine.Object)null) s_material.color = colour;
             foreach (SeeCreatures.Marker m in s_marked.Values)
             {
@@ -820,6 +820,7 @@ namespace Tuneups
             {
                 if ((UnityEngine.Object)m.Text != (UnityEngine.Object)null) m.Text.color = colour;
             }
+            SeeObjects.Recolour(colour);
         }
 
         private static Color Colour() => (object)DevCommands.ItemColor == null

@@ -937,6 +937,13 @@ namespace Tuneups
             foreach (ZDO z in s_goneZdos) { SeeItems.Recycle(s_onZdos[z]); s_onZdos.Remove(z); }
         }
 
+        /// <summary>Gives the object markers' labels seeitems' new colour.</summary>
+        internal static void Recolour(Color colour)
+        {
+            foreach (SeeCreatures.Marker m in s_onViews.Values) { if (m.Text != null) { m.Text.color = colour; } }
+            foreach (SeeCreatures.Marker m in s_onZdos.Values) { if (m.Text != null) { m.Text.color = colour; } }
+        }
+
         /// <summary>Keeps the markers riding with their objects (loaded objects move; the saved ones stay put).</summary>
         internal static void Follow()
         {

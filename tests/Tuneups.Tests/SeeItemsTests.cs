@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using TMPro;
 using UnityEngine;
 using Xunit;
 using Around = Tuneups.Tests.SeeCreaturesTests.Around;
@@ -82,6 +84,9 @@ namespace Tuneups.Tests
                 string said = Started.Run("seeitems wood")[0];
                 Assert.Contains("1 loose piles loaded (10 items: Wood 10); no objects; 1 chest holding it (nearest: Chest: 30 Wood)", said);
                 Assert.Equal(new[] { "Chest: 30 Wood  21 m", "Wood ×10  12 m" }, Around.Labels(Marker));
+                // A new marker colour takes at once, the chest's label included.
+                DevCommands.ItemColor.Value = Color.white;
+                Assert.All(Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).Where(t => t.gameObject.name == Marker + "_label"), t => Assert.True(t.color == Color.white));
 
                 // A multi-word object name stays one name.
                 Assert.Contains("copper deposit within 100 m: no loose items loaded; 1 objects (1 loaded, 0 not loaded): Copper deposit 1;", Started.Run("seeitems copper deposit")[0]);
@@ -101,6 +106,7 @@ namespace Tuneups.Tests
             }
             finally
             {
+                DevCommands.ItemColor.Value = DevCommands.DefaultItemColor;
                 SeeObjects.Setting.Value = true;
                 Started.Run("seeitems off");
             }
