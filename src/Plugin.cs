@@ -333,7 +333,7 @@ namespace Tuneups
                     ? (DaylightFix.Weight > 0 ? "on (daylight now)" : "on")
                     : DaylightFix.State)
                 : "off: turned off in the settings") +
-                (DaylightFix.BuildCameraFound ? ", also in Build Camera" : "");
+                (want && DaylightBuildCamera != null && DaylightBuildCamera.Value && DaylightFix.BuildCameraFound ? ", also in Build Camera" : "");
             yield return "Night view with the hammer: " + (night
                 ? (DaylightFix.Active
                     ? "on, key " + (NightKey != null ? NightKey.Value.ToString() : "?") +

@@ -85,6 +85,20 @@ namespace Tuneups.Tests
             Assert.True(Valheim_Build_CameraPlugin.BuildCameraActive);
             AssertLight(m_clear.m_lightIntensityDay, m_clear.m_sunColorDay, m_clear.m_ambColorDay);
             Assert.Contains("Daylight while flying: on (daylight now), also in Build Camera", Started.Run("tuneups"));
+            // The ending only while both settings are on.
+            try
+            {
+                TuneupsPlugin.DaylightBuildCamera.Value = false;
+                Assert.DoesNotContain(Started.Run("tuneups"), l => l.EndsWith("also in Build Camera"));
+                TuneupsPlugin.DaylightBuildCamera.Value = true;
+                TuneupsPlugin.Daylight.Value = false;
+                Assert.Contains("Daylight while flying: off: turned off in the settings", Started.Run("tuneups"));
+            }
+            finally
+            {
+                TuneupsPlugin.DaylightBuildCamera.Value = true;
+                TuneupsPlugin.Daylight.Value = true;
+            }
 
             // Putting the hammer away brings the camera back, and the game's light with it.
             Player.m_localPlayer.m_placeMode = false;
