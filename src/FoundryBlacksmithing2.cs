@@ -594,9 +594,10 @@ namespace Tuneups
                 if (item.m_crafterID != 0 && item.m_crafterID != me2)
                 {
                     Done(item);
+                    LeftOthers++;
                     // one log line per item name and maker
                     if (s_seen.Add("other|" + iname + "|" + item.m_crafterID))
-                    { LeftOthers++; if (s_skipLogs++ < 20) { TuneupsPlugin.Log?.LogInfo("Bonus for your items made without it: " + iname + " (quality " + item.m_quality + ") was made by " + (string.IsNullOrEmpty(item.m_crafterName) ? "another player" : item.m_crafterName) + " and has no BlacksmithingExpanded bonus; left as it is (its bonus should be for that player's Blacksmithing level, which your game doesn't know)."); } }
+                    { if (s_skipLogs++ < 20) { TuneupsPlugin.Log?.LogInfo("Bonus for your items made without it: " + iname + " (quality " + item.m_quality + ") was made by " + (string.IsNullOrEmpty(item.m_crafterName) ? "another player" : item.m_crafterName) + " and has no BlacksmithingExpanded bonus; left as it is (its bonus should be for that player's Blacksmithing level, which your game doesn't know)."); } }
                     return 2;
                 }
                 // your item (or one with no maker) without the bonus: BlacksmithingExpanded's own

@@ -138,8 +138,11 @@ namespace Tuneups.Tests
             Started.Plugin();
             ItemDrop.ItemData mine = Item("$test_catchup_mine", Me.GetPlayerID(), slash: 30f, quality: 2);
             ItemDrop.ItemData theirs = Item("$test_catchup_theirs", 4242L, slash: 30f, quality: 2);
+            // Two by one maker: each counts as left.
+            ItemDrop.ItemData theirs2 = Item("$test_catchup_theirs", 4242L, slash: 30f, quality: 2);
             Me.GetInventory().AddItem(mine);
             Me.GetInventory().AddItem(theirs);
+            Me.GetInventory().AddItem(theirs2);
             try
             {
                 int given = FoundryBlacksmithing.CatchUp.Given, left = FoundryBlacksmithing.CatchUp.LeftOthers;
@@ -150,11 +153,11 @@ namespace Tuneups.Tests
                 Assert.Contains(mine.m_customData.Keys, k => k.Contains("BlacksmithingItemData"));   // saved with the item
                 Assert.Null(Data(theirs));
                 Assert.Equal(given + 1, FoundryBlacksmithing.CatchUp.Given);
-                Assert.Equal(left + 1, FoundryBlacksmithing.CatchUp.LeftOthers);
+                Assert.Equal(left + 2, FoundryBlacksmithing.CatchUp.LeftOthers);
                 Assert.Equal("Bonus for your items made without it (BlacksmithingExpanded): on (" + (given + 1) +
-                    " items given the bonus this session, " + (left + 1) + " made by others left)", Line("Bonus for your items made without it"));
+                    " items given the bonus this session, " + (left + 2) + " made by others left)", Line("Bonus for your items made without it"));
             }
-            finally { Drop(new[] { mine, theirs }); }
+            finally { Drop(new[] { mine, theirs, theirs2 }); }
         }
 
         [Fact]
