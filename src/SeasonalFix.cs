@@ -172,8 +172,10 @@ namespace Tuneups
             catch (Exception e) { TuneupsPlugin.Log?.LogDebug("Seasonal items all year, recipe list: " + e.Message); }
             try { s_pieces?.Invoke(player, null); }
             catch (Exception e) { TuneupsPlugin.Log?.LogDebug("Seasonal items all year, building list: " + e.Message); }
-            // Marks this player as done, so Tick stops until a different local player appears.
+            // Marks this player as done and ends a pending wait, so Tick stops until a different
+            // local player appears, and starts that one's wait afresh.
             s_refreshed = player;
+            s_refreshAt = 0f;
         }
 
         // Per frame: when there is a local player whose lists haven't been refreshed yet (another

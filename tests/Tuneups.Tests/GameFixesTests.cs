@@ -82,6 +82,15 @@ namespace Tuneups.Tests
                 Assert.Empty(next.m_knownRecipes);
                 EngineLoop.Frames(60);
                 Assert.Equal(3, next.m_knownRecipes.Count);
+                // The game's season update refreshing a new player ends its wait: the next new one still waits.
+                Player.m_localPlayer = player;
+                EngineLoop.Frame();
+                Season(player);
+                EngineLoop.Frames(160);
+                next.m_knownRecipes.Clear();
+                Player.m_localPlayer = next;
+                EngineLoop.Frame();
+                Assert.Empty(next.m_knownRecipes);
                 Player.m_localPlayer = player;
 
                 TuneupsPlugin.Seasonal.Value = false;
