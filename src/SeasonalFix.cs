@@ -193,7 +193,6 @@ namespace Tuneups
                 return;
             }
             if (Time.time < s_refreshAt) return;
-            s_refreshAt = 0f;
             Refresh(player);
             TuneupsPlugin.Log?.LogInfo($"Seasonal items all year: your crafting and building lists include {s_recipesOn.Count} seasonal recipes and {s_piecesOn.Count} seasonal pieces.");
         }
