@@ -95,7 +95,7 @@ namespace Tuneups.Tests
 
                 FloatingDrops.Setting.Value = FloatingDrops.Choice.AllItems;
                 Assert.NotNull(flint.GetComponent<Floating>());
-                Assert.Contains("Drops float in water (AllItems) changed to AllItems: 1 kinds of item given the game's floating (Flint)", Started.Log());
+                Assert.Contains(Started.Run("tuneups"), l => l.StartsWith("Drops float in water: on (AllItems), "));
 
                 FloatingDrops.Setting.Value = FloatingDrops.Choice.Off;
                 Assert.Contains(Started.Run("tuneups"), l => l.StartsWith("Drops float in water: off: turned off in the settings (the "));
