@@ -216,13 +216,15 @@ namespace Tuneups
             // report more than the player saw.
             Told++;
             float now = Time.time;
-            // A message shows unless it repeats the last text within two seconds. For example, the
-            // same text at 10.0 and 11.5 shows once, and again at 12.1. If Time.time is now below
-            // the last time (the clock was reset), it always shows.
+            // A message shows unless it repeats the last text shown within two seconds. For
+            // example, the same text at 10.0 and 11.5 shows once, and again at 12.1. If Time.time
+            // is now below the last time (the clock was reset), it always shows.
             if (text != s_lastText || now - s_lastAt > 2f || now < s_lastAt)
+            {
                 p.Message(MessageHud.MessageType.TopLeft, text);
-            s_lastText = text;
-            s_lastAt = now;
+                s_lastText = text;
+                s_lastAt = now;
+            }
             // HashSet.Add returns false for a pair already seen, so each prefab and reason pair is
             // logged once per game. Only new pairs advance s_logs.
             if (!s_logged.Add(prefab + "|" + kind)) return;

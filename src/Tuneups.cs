@@ -60,7 +60,7 @@ namespace Tuneups
             public float Due;
         }
 
-        /// <summary>What the game that runs the trough does once it has checked the trough again: hand the food over, put it back into the trough (another game runs the trough now and it is seen empty), or keep it in (the trough holds the same food again).</summary>
+        /// <summary>What the game that runs the trough does once it has checked the trough again: hand the food over, put it back into the trough (another game runs the trough now and it is seen empty), or keep it in (the trough holds what was taken out again).</summary>
         internal enum Outcome { Give, PutBack, Keep }
         private static readonly List<Out> s_out = new List<Out>();
 
@@ -483,12 +483,12 @@ namespace Tuneups
             }
         }
 
-        /// <summary>What to do with what was taken out, given the trough now: gone, or holding other food, or emptied while this game still runs it: hand it over; seen empty while another game runs it: put it back; holding the same food again: keep it in.</summary>
-        internal static Outcome Decide(bool found, bool mine, string itemNow, int amountNow, string taken)
+        /// <summary>What to do with what was taken out, given the trough now: gone, or holding other food or another amount of it, or emptied while this game still runs it: hand it over; seen empty while another game runs it: put it back; holding just what was taken out again: keep it in.</summary>
+        internal static Outcome Decide(bool found, bool mine, string itemNow, int amountNow, string taken, int takenCount)
         {
             if (!found) return Outcome.Give;
             if (string.IsNullOrEmpty(itemNow) || amountNow <= 0) return mine ? Outcome.Give : Outcome.PutBack;
-            return itemNow == taken ? Outcome.Keep : Outcome.Give;
+            return itemNow == taken && amountNow == takenCount ? Outcome.Keep : Outcome.Give;
         }
 
         private static void Settle(Out o)
@@ -506,7 +506,7 @@ namespace Tuneups
                     now = z.GetString("vh_fill_item", "");
                     count = z.GetInt("vh_fill_amount", 0);
                 }
-                outcome = Decide(alive, alive && z.IsOwner(), now, count, o.Item);
+                outcome = Decide(alive, alive && z.IsOwner(), now, count, o.Item, o.Count);
                 if (outcome == Outcome.PutBack)
                 {
                     z.SetOwner(ZDOMan.GetSessionID());
