@@ -484,6 +484,9 @@ internal static class DaylightFix
                 s_lastTime = -1f;
                 s_applied = false;
             }
+            // Cleared before any early return, so the sneaking swap and PutBack never act on a
+            // frame where this postfix wrote nothing.
+            s_applied = false;
             Camera camera = Utils.GetMainCamera();
             Light sun = __instance.m_dirLight;
             if (camera == null || sun == null) return;
@@ -496,9 +499,6 @@ internal static class DaylightFix
             // A missing Daylight setting counts as on.
             Weight = Step(Weight, (TuneupsPlugin.Daylight == null || TuneupsPlugin.Daylight.Value) && Flying(), elapsed, FadeSeconds);
             NightWeight = Step(NightWeight, NightViewKey.On, elapsed, FadeSeconds);
-            // Cleared before any early return, so the sneaking swap and PutBack never act on a
-            // frame where this postfix wrote nothing.
-            s_applied = false;
             if (Weight <= 0f && NightWeight <= 0f)
             {
                 s_fading = false;
