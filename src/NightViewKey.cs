@@ -96,6 +96,8 @@ namespace Tuneups
                 bool tool = HoldsBuildTool(p) && !p.IsDead();
                 if (On && !tool) Switch(false, "the building tool was put away");
                 bool allowed = TuneupsPlugin.NightView != null && TuneupsPlugin.NightView.Value && DaylightFix.Active;
+                // Night view ends when it can't be used any more, as the key couldn't end it then.
+                if (On && !allowed) Switch(false, TuneupsPlugin.NightView == null || !TuneupsPlugin.NightView.Value ? "turned off in the settings" : DaylightFix.State);
                 // Only on the frame the tool comes into hand; TellKeys itself runs once per
                 // session.
                 if (tool && !s_hadTool && allowed) TellKeys();
