@@ -51,8 +51,10 @@ namespace Tuneups
 					Player now = NoClip.Who;
 					if (now != null)
 					{
-						// Log lines are capped so that toggling often doesn't flood the log.
-						if (s_logs++ < 60) FileLog.Setup(TuneupsPlugin.Log, "noclip makes you undetectable turned on while noclip is on: " + Begin(now) + ".");
+						// Log lines are capped so that toggling often doesn't flood the log; the hiding
+						// begins whatever the cap.
+						string begun = Begin(now);
+						if (s_logs++ < 60) FileLog.Setup(TuneupsPlugin.Log, "noclip makes you undetectable turned on while noclip is on: " + begun + ".");
 					}
 				}
 				else
@@ -89,7 +91,7 @@ namespace Tuneups
 				EnsurePatched();
 				s_hidden = p;
 				Hiding = true;
-				Swaps = Dropped = Unfriended = 0;
+				Swaps = Dropped = Unfriended = Merged = 0;
 				List<string> parts = new List<string> { GhostOn(p) };
 				int decoys = ForgetMe(p);
 				if (decoys > 0) parts.Add(decoys + " creatures that were after you forgot you");
