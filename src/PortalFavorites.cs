@@ -1906,9 +1906,22 @@ namespace Tuneups
     /// <summary>After the map's pin update: the marked pins get the painted picture and their size.</summary>
     private static void AfterPinPass(Minimap __instance)
     {
-      if (!FavoritePins.Active || s_marked.Count == 0 || __instance == null) return;
+      if (__instance == null) return;
       try
       {
+        // Retired pictures go on every pass, also while no pin is painted, so they don't pile up.
+        if (s_retired.Count > 0)
+        {
+          foreach (Sprite sprite in s_retired)
+          {
+            if (sprite == null) continue;
+            Texture2D texture = sprite.texture;
+            UnityEngine.Object.Destroy(sprite);
+            if (texture != null) UnityEngine.Object.Destroy(texture);
+          }
+          s_retired.Clear();
+        }
+        if (!FavoritePins.Active || s_marked.Count == 0) return;
         // The favourite size is the game's pin size for this map mode times Scale. Example: 32 ×
         // 1.5 = 48.
         float size = (__instance.m_mode == Minimap.MapMode.Large ? __instance.m_pinSizeLarge
@@ -1940,17 +1953,6 @@ namespace Tuneups
           }
         }
         Repainted += painted;
-        if (s_retired.Count > 0)
-        {
-          foreach (Sprite sprite in s_retired)
-          {
-            if (sprite == null) continue;
-            Texture2D texture = sprite.texture;
-            UnityEngine.Object.Destroy(sprite);
-            if (texture != null) UnityEngine.Object.Destroy(texture);
-          }
-          s_retired.Clear();
-        }
         if (painted + sized > 0 && Want(s_paintLogs, 12))
           Note(ref s_paintLogs, 12, "favorite portal pins on the "
             + (__instance.m_mode == Minimap.MapMode.Large ? "big map" : "small map") + ": "
@@ -2628,7 +2630,8 @@ namespace Tuneups
       Transform hints = map.m_largeRoot != null ? map.m_largeRoot.transform.Find("KeyHints") : null;
       if (hints != null) graphics.AddRange(hints.GetComponentsInChildren<Graphic>(false));
       Rect area = parent.rect;
-      float anchorY = area.yMin + list.anchorMin.y * area.height;
+      // top and bottom are measured from the middle of the parent, as Fit places the list.
+      float middleY = area.center.y;
       float left = area.xMin + list.anchorMin.x * area.width + s_origPos.x;
       float right = left + width;
       float newTop = top, newBottom = bottom;
@@ -2639,8 +2642,8 @@ namespace Tuneups
         Rect r = RectIn(parent, g.rectTransform);
         if (r.width <= 0f || r.height <= 0f || r.height > area.height * 0.5f
           || r.xMax < left || r.xMin > right) continue;
-        float low = r.yMin - anchorY;
-        float high = r.yMax - anchorY;
+        float low = r.yMin - middleY;
+        float high = r.yMax - middleY;
         if (high <= bottom || low >= top) continue;
         // A graphic whose middle is below centre lifts the bottom; one above it lowers the top.
         if (low + high < 0f) newBottom = Math.Max(newBottom, high + ClearGap);
