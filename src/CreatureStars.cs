@@ -224,6 +224,9 @@ namespace Tuneups
             Active = false;
             State = "off: " + why;
             foreach (var h in s_huds.Values) Reset(h);
+            // The copies go with the table, so turning on again doesn't copy the stars anew beside them.
+            foreach (var h in s_huds.Values)
+                foreach (var star in h.Stars) if (star != null) UnityEngine.Object.Destroy(star);
             s_huds.Clear();
             FileLog.Setup(TuneupsPlugin.Log, "Creature stars off (" + why + "); health bars as the game draws them.");
         }
@@ -802,8 +805,8 @@ namespace Tuneups
             if (n == h.Shown && element == h.Tint) return;
             if (n != h.Shown)
             {
-                // Copies are only ever added, never destroyed; going down in count hides the
-                // extras. Each copy's Graphic parts are added to the flat lists in order, so
+                // Copies are only ever added while this is on (TurnOff destroys them); going down
+                // in count hides the extras. Each copy's Graphic parts are added to the flat lists in order, so
                 // StarGraphics, StarColors and StarBright stay the same length and line up index
                 // for index.
                 while (h.Stars.Count < n)
