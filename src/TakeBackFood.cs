@@ -256,7 +256,10 @@ namespace Tuneups
                 }
 
                 // Remembers the food hatch the station has, so that the hatch's
-                // own Interact and hover can find its station.
+                // own Interact and hover can find its station. Hatches of stations unloaded since
+                // are forgotten first, so the table holds only loaded ones.
+                foreach (Switch old in new List<Switch>(s_hatches.Keys))
+                    if (old == null || s_hatches[old] == null) s_hatches.Remove(old);
                 if (__instance.m_addFoodSwitch != null) s_hatches[__instance.m_addFoodSwitch] = __instance;
             }
             catch (Exception e)
