@@ -806,9 +806,9 @@ namespace Tuneups
             if (n != h.Shown)
             {
                 // Copies are only ever added while this is on (TurnOff destroys them); going down
-                // in count hides the extras. Each copy's Graphic parts are added to the flat lists in order, so
-                // StarGraphics, StarColors and StarBright stay the same length and line up index
-                // for index.
+                // in count hides the extras. Each copy's Graphic parts are added to the flat lists
+                // in order, so StarGraphics, StarColors and StarBright stay the same length and
+                // line up index for index.
                 while (h.Stars.Count < n)
                 {
                     GameObject star = UnityEngine.Object.Instantiate(h.Level2.gameObject, h.Level2.parent, false);
