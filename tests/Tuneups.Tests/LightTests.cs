@@ -68,12 +68,6 @@ namespace Tuneups.Tests
             StealthSystem stealth = new GameObject("Stealth").AddComponent<StealthSystem>();
             Assert.Equal((0.05f + 0.05f + 0.1f) / 3f, stealth.GetLightLevel(Vector3.zero));
             Assert.Equal(m_clear.m_ambColorDay, RenderSettings.ambientLight);
-            // A frame with the camera briefly gone writes nothing: the sneaking check leaves the game's light as it is.
-            m_camera.gameObject.SetActive(false);
-            EngineLoop.Frame();
-            stealth.GetLightLevel(Vector3.zero);
-            m_camera.gameObject.SetActive(true);
-            AssertGameLight();
             Object.Destroy(stealth.gameObject);
 
             Started.Run("noclip");

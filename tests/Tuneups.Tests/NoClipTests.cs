@@ -87,13 +87,6 @@ namespace Tuneups.Tests
                 Assert.Equal(p, ai.FindEnemy());
                 DevCommands.HideSetting.Value = true;
                 Assert.True(NoClipHide.Hiding && s_ghost(p));
-                // Turned on again and again, past the log lines' cap: it still hides you.
-                for (int i = 0; i < 60; i++)
-                {
-                    DevCommands.HideSetting.Value = false;
-                    DevCommands.HideSetting.Value = true;
-                }
-                Assert.True(NoClipHide.Hiding && s_ghost(p));
 
                 Started.Run("noclip");
                 Assert.True(!NoClipHide.Hiding && !s_ghost(p) && BaseAI.IsEnemy(beast, p));

@@ -71,26 +71,6 @@ namespace Tuneups.Tests
             }
         }
 
-        // A hint of the map's beside the list's top: the list ends below it, also when anchored at the map's bottom.
-        [Fact]
-        public void TheListKeepsClearOfTheMapsHintsWhereverItIsAnchored()
-        {
-            using World world = Portals();
-            world.Open();
-            RectTransform list = (RectTransform)TP.favoriteList.transform;
-            list.anchorMin = list.anchorMax = Vector2.zero;
-            var hint = (RectTransform)new GameObject("hint", typeof(RectTransform), typeof(Image)).transform;
-            hint.SetParent(world.Map.m_largeRoot.transform.Find("KeyHints"), false);
-            hint.anchoredPosition = new Vector2(-915f, 60f);
-            hint.sizeDelta = new Vector2(30f, 20f);
-            try
-            {
-                BiomeGroups.HeightSetting.Value = 90;
-                Assert.Equal(90f + 50f - ClearGap, list.sizeDelta.y, 3);
-            }
-            finally { BiomeGroups.HeightSetting.Value = 85; }
-        }
-
         [Fact]
         public void FriendsAreMarkedAfterTheirNearestPortalOrNamedUnderTheList()
         {

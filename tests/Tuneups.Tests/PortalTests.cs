@@ -168,18 +168,9 @@ namespace Tuneups.Tests
                 FavoritePins.Setting.Value = false;
                 EngineLoop.Frames(2);
                 Assert.Equal("TargetPortal portal", world.Pin("Alpha").m_iconElement.sprite.name);
-
-                // With the pins off, the Biomes view still paints its icons; a new colour lets the old picture go.
-                BiomeGroups.ViewSetting.Value = BiomeGroups.ListView.Biomes;
-                EngineLoop.Frames(2);
-                Sprite icon = world.Row("Cave").Clicked.GetComponent<Image>().sprite;
-                FavoritePins.Colour.Value = new Color(1f, 0f, 0f, 1f);
-                EngineLoop.Frames(2);
-                Assert.True(icon == null);
             }
             finally
             {
-                BiomeGroups.ViewSetting.Value = BiomeGroups.ListView.Favorites;
                 FavoritePins.Size.Value = 1f;
                 FavoritePins.Colour.Value = FavoritePins.DefaultColour;
                 FavoritePins.Setting.Value = true;

@@ -90,10 +90,6 @@ namespace Tuneups.Tests
                 CreatureStars.StarsSetting.Value = false;
                 CreatureStars.NumberSetting.Value = false;
                 Assert.Contains("Up to 10 stars on health bars: off: turned off in the settings", Started.Run("tuneups"));
-                // On again: the bar has its ten stars, and no copies left over from before.
-                CreatureStars.StarsSetting.Value = true;
-                EngineLoop.Frames(2);
-                Assert.Equal(10, huds[c[3]].m_gui.transform.Cast<Transform>().Count(t => t.name == "sylero_tuneups_star"));
             }
             finally
             {

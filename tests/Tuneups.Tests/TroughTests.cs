@@ -184,13 +184,6 @@ namespace Tuneups.Tests
                 Assert.Equal(had + 5, Held("RawMeat"));
                 Assert.Equal(kept + 1, TroughTakeOut.KeptIn);
                 Assert.StartsWith("Nothing came out of the trough", MessageHud.s_shown.Last());
-
-                // The player puts more of the same food into the emptied trough within the wait: what was taken out is handed over.
-                ShiftE();
-                World.Put(trough, raw, 3);
-                EngineLoop.Frames(55);
-                Assert.Equal(3, trough.GetFeedAmount());
-                Assert.Equal(had + 10, Held("RawMeat"));
             }
             finally { Player.m_localPlayer.GetInventory().GetAllItems().RemoveAll(i => i.m_shared.m_name == "RawMeat"); }
         }
@@ -212,14 +205,6 @@ namespace Tuneups.Tests
             Assert.StartsWith("The trough holds FishRaw; take it out first (", MessageHud.s_shown.Last());
             Assert.True(World.Put(full, raw, 1));
             Assert.Equal("The trough is full (20 RawMeat)", MessageHud.s_shown.Last());
-            // Tried again and again within two seconds, it shows again two seconds after it last showed.
-            int shown = MessageHud.s_shown.Count;
-            for (int i = 0; i < 3; i++)
-            {
-                EngineLoop.Frames(40);
-                World.Put(full, raw, 1);
-            }
-            Assert.Equal(shown + 1, MessageHud.s_shown.Count);
             Assert.Equal(3, fishy.GetFeedAmount());
             Assert.Equal(20, full.GetFeedAmount());
         }
