@@ -482,7 +482,6 @@ internal static class DaylightFix
                 s_env = __instance;
                 Weight = 0f;
                 s_lastTime = -1f;
-                s_applied = false;
             }
             // Cleared before any early return, so the sneaking swap and PutBack never act on a
             // frame where this postfix wrote nothing.
