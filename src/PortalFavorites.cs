@@ -272,7 +272,7 @@ namespace Tuneups
       // km".
       if (!(metres < 999.5f))
         return (metres / 1000f).ToString("0.0", CultureInfo.InvariantCulture) + " km";
-      return Math.Round((double)metres).ToString("0", CultureInfo.InvariantCulture) + " m";
+      return Math.Round(metres).ToString("0", CultureInfo.InvariantCulture) + " m";
     }
 
     internal static string Quoted(string portal)
@@ -1009,7 +1009,7 @@ namespace Tuneups
       foreach (string token in new[] { DataKey, HintPath, "Label", "keyboard_hint" })
         if (!strings.Contains(token)) return "FillFavorites (" + token + ")";
       // The separator is compiled as a char constant, which is loaded as an int.
-      if (!fillCode.Any(ci => IsInt(ci, (int)Separator)))
+      if (!fillCode.Any(ci => IsInt(ci, Separator)))
         return "FillFavorites (split at " + Separator + ")";
       if (!fillCode.Any(ci =>
       {
@@ -2526,7 +2526,7 @@ namespace Tuneups
         (int)Math.Floor(at.x / Math.Max(1f, columnWidth))));
       // y runs down from the list's top, so -y over the row height is the row. It is a fraction,
       // which lets DragTo compare it with slot middles.
-      float row = Math.Max(0f, Math.Min((float)perColumn, -at.y / Math.Max(1f, rowHeight)));
+      float row = Math.Max(0f, Math.Min(perColumn, -at.y / Math.Max(1f, rowHeight)));
       return column * perColumn + row;
     }
 
