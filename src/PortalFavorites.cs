@@ -126,7 +126,7 @@ namespace Tuneups
     private static bool s_right;
     private static string s_rightBefore;
     private static Minimap.PinData s_rightPin;
-    private static float s_rightAt;
+    private static float s_rightDistance;
     private static float s_rightReach;
 
     /// <summary>The order the biome headings come in.</summary>
@@ -1050,8 +1050,8 @@ namespace Tuneups
       // How an entry decides which portal it is: a method that turns a pin and
       // its portal into the stored position string.
       bool mapMethod = false;
-      foreach (Type b in map.GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic))
-        foreach (MethodInfo m in b.GetMethods(BindingFlags.DeclaredOnly | BindingFlags.Instance
+      foreach (Type nested in map.GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic))
+        foreach (MethodInfo m in nested.GetMethods(BindingFlags.DeclaredOnly | BindingFlags.Instance
           | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
         {
           ParameterInfo[] ps = m.GetParameters();
@@ -1319,11 +1319,11 @@ namespace Tuneups
               : child.GetComponentInChildren(ClickedType, true);
             Minimap.PinData pin = clicked == null ? null
               : s_clickedPin.GetValue(clicked) as Minimap.PinData;
-            ZDO position = null;
+            ZDO zdo = null;
             // No portal pin for the entry: left as TargetPortal makes it.
-            if (pin == null || pins == null || !pins.TryGetValue(pin, out position)
-              || position == null) { lost++; continue; }
-            string key = Key(position);
+            if (pin == null || pins == null || !pins.TryGetValue(pin, out zdo)
+              || zdo == null) { lost++; continue; }
+            string key = Key(zdo);
             if (!favorites.Contains(key)) other++;
             Row row = SetUp(child, clicked, pin, key, false);
             shown++;
@@ -1887,13 +1887,13 @@ namespace Tuneups
         s_painted.Clear();
         s_paintFailed = false;
         if (Minimap.instance != null && PinUpdate != null) PinUpdate(Minimap.instance) = true;
-        bool list = s_grouped && s_viewBuilt == BiomeGroups.ListView.Biomes;
+        bool biomesView = s_grouped && s_viewBuilt == BiomeGroups.ListView.Biomes;
         // The Biomes view paints the row icons too, so it is rebuilt to take the new picture.
-        if (list) s_fillWaiting = true;
-        if ((FavoritePins.Active || list) && Want(s_logs, 60))
+        if (biomesView) s_fillWaiting = true;
+        if ((FavoritePins.Active || biomesView) && Want(s_logs, 60))
           Note(ref s_logs, 60, "favorite portal pins: now " + Hex(FavoritePins.Paint) + " at size "
             + Num(FavoritePins.Scale) + " (" + Marked + " highlighted), put on at the map's next"
-            + " pin update" + (list ? "; the list (Biomes view) is made again for its icons" : "")
+            + " pin update" + (biomesView ? "; the list (Biomes view) is made again for its icons" : "")
             + ".");
       }
       catch (Exception e) { Error("changing the pins' look", e); }
@@ -2874,7 +2874,7 @@ namespace Tuneups
         if (pins == null || pins.Count == 0 || Player.m_localPlayer == null) return;
         s_rightBefore = Stored();
         s_rightPin = null;
-        s_rightAt = float.MaxValue;
+        s_rightDistance = float.MaxValue;
         if (ScreenToWorld != null)
         {
           Vector3 at = (Vector3)ScreenToWorld.Invoke(__instance, new object[] { ZInput.pointerPosition });
@@ -2884,9 +2884,9 @@ namespace Tuneups
           {
             if (pin == null) continue;
             float d = Utils.DistanceXZ(at, pin.m_pos);
-            if (d < s_rightReach && d < s_rightAt)
+            if (d < s_rightReach && d < s_rightDistance)
             {
-              s_rightAt = d;
+              s_rightDistance = d;
               s_rightPin = pin;
             }
           }
@@ -2904,7 +2904,7 @@ namespace Tuneups
       {
         string now = Stored();
         string near = s_rightPin != null
-          ? "near " + Name(s_rightPin, "?") + " (" + s_rightAt.ToString("0", CultureInfo.InvariantCulture)
+          ? "near " + Name(s_rightPin, "?") + " (" + s_rightDistance.ToString("0", CultureInfo.InvariantCulture)
             + " m from the click, TargetPortal reaches "
             + s_rightReach.ToString("0", CultureInfo.InvariantCulture) + " m)"
           : "with no portal pin within TargetPortal's reach";
