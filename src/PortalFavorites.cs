@@ -296,10 +296,9 @@ namespace Tuneups
         foreach (ZNet.PlayerInfo info in all)
         {
           if (info.m_publicPosition) continue;
-          ZDOID id = info.m_characterID;
           // Skips players with no character and the local player, so only others not sharing their
           // position are listed as hidden.
-          if (!id.IsNone() && info.m_characterID != own) hidden.Add(Shown(info));
+          if (!info.m_characterID.IsNone() && info.m_characterID != own) hidden.Add(Shown(info));
         }
       return spots;
     }
