@@ -148,24 +148,24 @@ namespace Tuneups
             if (!Active) return true;
             try
             {
-                string gott = null;
-                float kind = 0f;
+                string element = null;
+                float amount = 0f;
                 if (__0 != null)
                     for (int i = 0; i < s_fields.Length; i++)
                     {
-                        float gav = (float)s_fields[i].GetValue(__0);
+                        float value = (float)s_fields[i].GetValue(__0);
                         // Substring(6) drops the "damage" prefix, so "damageFire" becomes "fire".
                         // Only the first element above zero is reported.
-                        if (gav > 0f) { gott = Elements[i].Substring(6).ToLowerInvariant(); kind = gav; break; }
+                        if (value > 0f) { element = Elements[i].Substring(6).ToLowerInvariant(); amount = value; break; }
                     }
                 __result = false;
-                if (gott != null)
+                if (element != null)
                 {
                     Kept++;
                     // Only the first 10 such cases are logged, and only the first 3 errors below.
                     if (s_logs++ < 10)
                         TuneupsPlugin.Log?.LogInfo("Keep the extra element: the weapon's upgrade bonus went to " +
-                            "its own " + gott + " (+" + kind.ToString("0.#", CultureInfo.InvariantCulture) + "); " +
+                            "its own " + element + " (+" + amount.ToString("0.#", CultureInfo.InvariantCulture) + "); " +
                             "BlacksmithingExpanded's extra element is added too.");
                 }
                 // False skips the original check, so __result (false) is the answer.
