@@ -725,7 +725,7 @@ namespace Tuneups
         {
             // Apply through the item data when its Item is this item. Otherwise use the static
             // apply, which takes the item and data as arguments.
-            if (s_itemGetter != null && s_itemGetter.Invoke(data, null) == (object)item)
+            if (s_itemGetter != null && s_itemGetter.Invoke(data, null) == item)
                 s_apply.Invoke(data, null);
             else
                 s_applyThrown.Invoke(null, new object[] { item, data });
@@ -1454,7 +1454,7 @@ namespace Tuneups
                 // out of date. Example: unlock 75, interval 5, was 74 and now 75 gives tiers 14
                 // and 15 and crosses the unlock, so true. The Max(1, …) keeps a zero or negative
                 // interval from dividing by zero.
-                return (int)(was / System.Math.Max(1, interval)) != (int)(now / System.Math.Max(1, interval))
+                return was / System.Math.Max(1, interval) != now / System.Math.Max(1, interval)
                     || (was >= unlock) != (now >= unlock);
             }
 
