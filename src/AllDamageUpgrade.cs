@@ -231,8 +231,8 @@ namespace Tuneups
             // This runs once: Harmony would add a second postfix if patched again.
             if (s_patched) return true;
             if (!Find(out why)) return false;
-            var postfix = new HarmonyMethod(AccessTools.Method(typeof(AllDamageUpgrade), "AfterApply"));
-            TuneupsPlugin.Harmony.Patch(s_apply, postfix: postfix);
+            TuneupsPlugin.Harmony.Patch(s_apply,
+                postfix: new HarmonyMethod(AccessTools.Method(typeof(AllDamageUpgrade), "AfterApply")));
             TuneupsPlugin.Harmony.Patch(s_applyThrown,
                 postfix: new HarmonyMethod(AccessTools.Method(typeof(AllDamageUpgrade), "AfterApplyThrown")));
             s_patched = true;
@@ -404,8 +404,7 @@ namespace Tuneups
             if ((!Active && !LevelActive) || __instance == null) return;
             try
             {
-                object item = s_itemGetter.Invoke(__instance, null);
-                Spread_(item as ItemDrop.ItemData, __instance);
+                Spread_(s_itemGetter.Invoke(__instance, null) as ItemDrop.ItemData, __instance);
             }
             catch (Exception e) { Failed(e); }
         }
