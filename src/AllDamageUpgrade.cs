@@ -404,7 +404,7 @@ namespace Tuneups
             if ((!Active && !LevelActive) || __instance == null) return;
             try
             {
-                Spread_(s_itemGetter.Invoke(__instance, null) as ItemDrop.ItemData, __instance);
+                SpreadBonus(s_itemGetter.Invoke(__instance, null) as ItemDrop.ItemData, __instance);
             }
             catch (Exception e) { Failed(e); }
         }
@@ -412,7 +412,7 @@ namespace Tuneups
         private static void AfterApplyThrown(object[] __args)
         {
             if ((!Active && !LevelActive) || __args == null || __args.Length < 2) return;
-            try { Spread_(__args[0] as ItemDrop.ItemData, __args[1]); }
+            try { SpreadBonus(__args[0] as ItemDrop.ItemData, __args[1]); }
             catch (Exception e) { Failed(e); }
         }
 
@@ -426,7 +426,7 @@ namespace Tuneups
 
         // Takes the bonus BlacksmithingExpanded stored for the item (raised to today's level when that is on) and
         // puts it on every damage type the weapon has, on top of the base stats.
-        private static void Spread_(ItemDrop.ItemData item, object data)
+        private static void SpreadBonus(ItemDrop.ItemData item, object data)
         {
             if (item == null || item.m_shared == null || data == null) return;
             int level = (int)s_level.GetValue(data);
@@ -589,13 +589,13 @@ namespace Tuneups
             // 5 gives 15 - 10 = 5 added tiers.
             int addedNow = now / interval - (forged > 0 ? forged / interval : 0);
             if (addedNow <= 0) return float.NaN;
-            float now2 = baseArmor + bonus;
-            float result = now2 + addedNow * perTier;
+            float had = baseArmor + bonus;
+            float result = had + addedNow * perTier;
             // The cap is only applied when it is above 0. It never pulls the armor below the base
             // plus bonus it already had.
-            if (cap > 0f && result > cap) result = Math.Max(cap, now2);
+            if (cap > 0f && result > cap) result = Math.Max(cap, had);
             // NaN tells the caller to leave the armor untouched.
-            return result > now2 ? result : float.NaN;
+            return result > had ? result : float.NaN;
         }
 
         private static float[] Raise(ItemDrop.ItemData item, object data, object stats,
@@ -620,22 +620,22 @@ namespace Tuneups
             // the level this item was last written at
             s_written.GetValue(item, _ => new Written()).Level = now;
             bool raisedArmor = false;
-            float a = (float)s_baseArmor.GetValue(stats);
+            float baseArmor = (float)s_baseArmor.GetValue(stats);
             float bonus = (float)s_armorBonus.GetValue(data);
             bool raisable = bonus > 0f;
             // raisable is only used to log a keep line when nothing was raised.
             for (int i = 0; i < baseV.Length; i++) if (baseV[i] > 0f && stored[i] > 0f) raisable = true;
             if (s_armorOn.Value)
             {
-                float armor = ArmorWithLevel(a, bonus, forged, now, interval, s_armorPerTier.Value, s_armorCap.Value);
+                float armor = ArmorWithLevel(baseArmor, bonus, forged, now, interval, s_armorPerTier.Value, s_armorCap.Value);
                 if (!float.IsNaN(armor))
                 {
                     item.m_shared.m_armor = armor;
                     raisedArmor = true;
                     // The key holds the tier, so each item and tier is logged once.
                     LogLevel(item.m_shared.m_name + "|armor|" + (now / interval), false,
-                        "Bonus follows your Blacksmithing level: " + where + ": armor " + F(a) + " +" + F(bonus) +
-                        " -> +" + F(armor - a) + " (level part +" + F(forged / interval * s_armorPerTier.Value) +
+                        "Bonus follows your Blacksmithing level: " + where + ": armor " + F(baseArmor) + " +" + F(bonus) +
+                        " -> +" + F(armor - baseArmor) + " (level part +" + F(forged / interval * s_armorPerTier.Value) +
                         " -> +" + F(now / interval * s_armorPerTier.Value) +
                         (s_armorCap.Value > 0f ? ", armor cap " + F(s_armorCap.Value) : "") + ").");
                 }
@@ -1405,13 +1405,13 @@ namespace Tuneups
                     int every = System.Math.Max(1, AllDamageUpgrade.s_interval.Value);
                     // The previous level is taken before s_lastLevel is overwritten, so the
                     // comparison below sees the old value.
-                    int first = s_lastLevel;
+                    int previous = s_lastLevel;
                     s_lastLevel = level;
                     // Nothing happens below the unlock. At or above it, a refresh is skipped only
                     // when the last level was also at or above the unlock and in the same tier
                     // step. So the first level-up that crosses the unlock always refreshes, and so
                     // does s_lastLevel of -1 before any load.
-                    if (level < s_unlock.Value || first >= s_unlock.Value && first / every == level / every) return;
+                    if (level < s_unlock.Value || previous >= s_unlock.Value && previous / every == level / every) return;
                     Refresh("your Blacksmithing reached " + level);
                 }
                 catch (Exception e) { Failed(e); }
