@@ -323,7 +323,7 @@ namespace Tuneups
                     : "BlacksmithingExpanded gave it nothing (on an upgrade it only works the bonus out again for items that already have it)";
                 // Given counts only items that have a bonus afterwards and changed.
                 if (done > 0 && gave) { Given++; }
-                if (s_logs++ < 30) { TuneupsPlugin.Log?.LogInfo(who + where + ": " + how + "; " + (done <= 0 ? "BlacksmithingExpanded gives it no bonus (its own item rules)" : gave ? "given its bonus at Blacksmithing " + done + " (quality " + quality + ")" : "its bonus is already the one for quality " + quality + " at Blacksmithing " + done) + ", durability " + Stack(up) + ", " + (giveXp ? "upgrade XP " + xp.ToString("0.##", CultureInfo.InvariantCulture) : tookIt ? "BlacksmithingExpanded gave the XP" : "no XP (BlacksmithingExpanded gives none for this kind of item)") + others + "."); }
+                if (s_logs++ < 30) { TuneupsPlugin.Log?.LogInfo(who + where + ": " + how + "; " + (done <= 0 ? "BlacksmithingExpanded gives it no bonus (its own item rules)" : gave ? "given its bonus at Blacksmithing " + done + " (quality " + quality + ")" : "its bonus is already the one for quality " + quality + " at Blacksmithing " + done) + ", durability " + Durability(up) + ", " + (giveXp ? "upgrade XP " + xp.ToString("0.##", CultureInfo.InvariantCulture) : tookIt ? "BlacksmithingExpanded gave the XP" : "no XP (BlacksmithingExpanded gives none for this kind of item)") + others + "."); }
                 return done > 0 ? "given" : "no bonus";
             }
 
@@ -616,7 +616,7 @@ namespace Tuneups
                     return 3;
                 }
                 Given++;
-                if (s_logs++ < 40) { TuneupsPlugin.Log?.LogInfo("Bonus for your items made without it (catch-up): " + iname + " (quality " + item.m_quality + ", " + (item.m_crafterID == 0 ? "no maker recorded" : "made by you") + ") " + how + " had no BlacksmithingExpanded bonus (BlacksmithingExpanded gives it only when an item is crafted, or upgraded while it has it): given its bonus at Blacksmithing " + got + " (quality " + item.m_quality + "), durability " + Stack(item) + ", no XP."); }
+                if (s_logs++ < 40) { TuneupsPlugin.Log?.LogInfo("Bonus for your items made without it (catch-up): " + iname + " (quality " + item.m_quality + ", " + (item.m_crafterID == 0 ? "no maker recorded" : "made by you") + ") " + how + " had no BlacksmithingExpanded bonus (BlacksmithingExpanded gives it only when an item is crafted, or upgraded while it has it): given its bonus at Blacksmithing " + got + " (quality " + item.m_quality + "), durability " + Durability(item) + ", no XP."); }
                 return 1;
             }
 

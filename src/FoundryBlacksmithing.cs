@@ -612,7 +612,7 @@ namespace Tuneups
             {
                 TuneupsPlugin.Log?.LogInfo("Blacksmithing at the Frost Foundry: " + item.m_shared.m_name + " (quality " + item.m_quality + ") from the " + station + " "
                     + (got > 0 ? "got BlacksmithingExpanded's bonus at Blacksmithing " + got : "got no bonus from BlacksmithingExpanded (its own item rules), your level " + level)
-                    + ", durability " + Stack(item) + ", crafting XP " + xp.ToString("0.##", CultureInfo.InvariantCulture) + ".");
+                    + ", durability " + Durability(item) + ", crafting XP " + xp.ToString("0.##", CultureInfo.InvariantCulture) + ".");
             }
             return got > 0;
         }
@@ -679,7 +679,7 @@ namespace Tuneups
         }
 
         // "durability/maximum" for the log lines
-        static string Stack(ItemDrop.ItemData item)
+        static string Durability(ItemDrop.ItemData item)
         {
             return item.m_durability.ToString("0", CultureInfo.InvariantCulture) + "/" + item.GetMaxDurability().ToString("0", CultureInfo.InvariantCulture);
         }
