@@ -295,7 +295,7 @@ namespace Tuneups
                     if (s_otherLogs++ < 20) { TuneupsPlugin.Log?.LogInfo(who + where + ": has BlacksmithingExpanded's bonus (Blacksmithing " + level + ", worked out for quality " + lastKnown + "), and BlacksmithingExpanded leaves items of this kind as they are on an upgrade; left as it is" + others + "."); }
                     return "kept";
                 }
-                int lvl = (int)FoundryBlacksmithing.s_level.Invoke(null, new object[] { c.Me });
+                int playerLevel = (int)FoundryBlacksmithing.s_level.Invoke(null, new object[] { c.Me });
                 // No XP when BlacksmithingExpanded already worked the item out during the upgrade,
                 // since it may have given XP then.
                 bool giveXp = !tookIt && Eligible(up);
@@ -305,7 +305,7 @@ namespace Tuneups
                 // BlacksmithingExpanded's own.
                 s_ours = true;
                 // finally clears s_ours even when the call throws, so later calls are still noted.
-                try { FoundryBlacksmithing.s_apply.Invoke(null, new object[] { up, Math.Max(lvl, 1) }); }
+                try { FoundryBlacksmithing.s_apply.Invoke(null, new object[] { up, Math.Max(playerLevel, 1) }); }
                 finally { s_ours = false; }
                 // the outcome: the level and quality the bonus is worked out for now
                 object after = DataOf(up);
@@ -318,7 +318,7 @@ namespace Tuneups
                 if (done > 0 && FoundryBlacksmithing.s_maxDurability.GetValue(after) is float maxDurability
                     && (float)maxDurability > 0)
                 { up.m_durability = up.GetMaxDurability(); }           // as crafting/upgrading gives it
-                string how = tookIt ? "BlacksmithingExpanded tried but gave nothing (your Blacksmithing " + lvl + ")"
+                string how = tookIt ? "BlacksmithingExpanded tried but gave nothing (your Blacksmithing " + playerLevel + ")"
                     : level > 0 ? "BlacksmithingExpanded skipped it (its bonus was worked out for quality " + lastKnown + (lastKnown >= quality ? ": after a failed Forge of Potential upgrade it still counts the higher quality, so this is no upgrade to it)" : ")")
                     : "BlacksmithingExpanded gave it nothing (on an upgrade it only works the bonus out again for items that already have it)";
                 // Given counts only items that have a bonus afterwards and changed.
@@ -582,16 +582,16 @@ namespace Tuneups
                 // of it.
                 if (item == null || item.m_shared == null || item.m_shared.m_maxStackSize > 1 || s_done.TryGetValue(item, out var seen))
                 { return 0; }
-                long me2 = me.GetPlayerID();
+                long myId = me.GetPlayerID();
                 // A player ID of 0 would match items with no maker recorded as "made by you", so
                 // nothing is done until there is an ID.
-                if (me2 == 0) { return 0; }
+                if (myId == 0) { return 0; }
                 // already has the bonus
                 if (FoundryBlacksmithing.ForgedAt(item) > 0) { Done(item); return 0; }
                 string iname = item.m_shared.m_name;
                 // A crafter ID of 0 means no maker is recorded; such items are treated as the
                 // player's own.
-                if (item.m_crafterID != 0 && item.m_crafterID != me2)
+                if (item.m_crafterID != 0 && item.m_crafterID != myId)
                 {
                     Done(item);
                     LeftOthers++;
