@@ -316,7 +316,7 @@ namespace Tuneups
                 bool gave = level <= 0 || done != level || doneQuality != lastKnown;  // anything changed
                 // GetValue returns an object, so the pattern tests and unboxes it as a float.
                 if (done > 0 && FoundryBlacksmithing.s_maxDurability.GetValue(after) is float maxDurability
-                    && (float)maxDurability > 0)
+                    && maxDurability > 0)
                 { up.m_durability = up.GetMaxDurability(); }           // as crafting/upgrading gives it
                 string how = tookIt ? "BlacksmithingExpanded tried but gave nothing (your Blacksmithing " + playerLevel + ")"
                     : level > 0 ? "BlacksmithingExpanded skipped it (its bonus was worked out for quality " + lastKnown + (lastKnown >= quality ? ": after a failed Forge of Potential upgrade it still counts the higher quality, so this is no upgrade to it)" : ")")
