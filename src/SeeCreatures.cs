@@ -93,7 +93,7 @@ namespace Tuneups
 
         internal static string Status()
         {
-            if ((object)s_command == null) return State;
+            if (s_command == null) return State;
             if (s_names.Count == 0) return "added (nothing marked now)";
             return "added (marking " + s_asked + " within " + DevCommands.Metres(s_radius) + ": " + s_marked.Count.ToString() + " marked now)";
         }
@@ -104,9 +104,9 @@ namespace Tuneups
             {
                 if (add)
                 {
-                    if ((object)s_command != null) return;
+                    if (s_command != null) return;
                     s_command = ConsoleCommands.Add(Name, Help, new Terminal.ConsoleEvent(Run), null, out string why);
-                    if ((object)s_command == null)
+                    if (s_command == null)
                     {
                         State = "not added: " + why;
                         TuneupsPlugin.Log?.LogWarning("Console command seecreatures not added: " + why + ".");
@@ -120,7 +120,7 @@ namespace Tuneups
                 // The markers go before the command, so none are left with no way to take them off.
                 Clear("the seecreatures command was turned off in the settings");
                 ConsoleCommands.Remove(Name, s_command);
-                bool was = (object)s_command != null;
+                bool was = s_command != null;
                 s_command = null;
                 State = "not added: turned off in the settings";
                 if (was) FileLog.Setup(TuneupsPlugin.Log, "Console command seecreatures removed (turned off in the settings).");
@@ -249,7 +249,7 @@ namespace Tuneups
         {
             ZNetScene z = ZNetScene.instance;
             if (z == null) return s_known ?? new List<KeyValuePair<string, string>>();
-            if ((object)s_known != null && (object)s_knownFrom == (object)z) return s_known;
+            if (s_known != null && (object)s_knownFrom == (object)z) return s_known;
 
             var known = new List<KeyValuePair<string, string>>();
             foreach (GameObject g in z.m_prefabs)
@@ -306,12 +306,12 @@ namespace Tuneups
 
         private static void Run(Terminal.ConsoleEventArgs args)
         {
-            Terminal Out = (object)args != null ? args.Context : null;
+            Terminal Out = args != null ? args.Context : null;
             try
             {
                 Player me = Player.m_localPlayer;
-                float fallback = (object)DevCommands.Radius != null ? DevCommands.Radius.Value : DevCommands.DefaultRadius;
-                if (!Parse((object)args != null ? args.Args : null, fallback, IsKnown, DevCommands.MaxRadius,
+                float fallback = DevCommands.Radius != null ? DevCommands.Radius.Value : DevCommands.DefaultRadius;
+                if (!Parse(args != null ? args.Args : null, fallback, IsKnown, DevCommands.MaxRadius,
                     out List<string> names, out List<string> shown, out float radius, out bool clear, out string error))
                 {
                     Out?.AddString("seecreatures: " + error + ". Usage: " + Usage);
@@ -557,7 +557,7 @@ namespace Tuneups
             }
         }
 
-        private static Color Colour() => (object)DevCommands.MarkColor == null ? DevCommands.DefaultColor : DevCommands.MarkColor.Value;
+        private static Color Colour() => DevCommands.MarkColor == null ? DevCommands.DefaultColor : DevCommands.MarkColor.Value;
 
         private static Marker Take()
         {

@@ -91,7 +91,7 @@ namespace Tuneups
 
         internal static string Status()
         {
-            if ((object)s_command == null)
+            if (s_command == null)
             {
                 return State;
             }
@@ -109,14 +109,14 @@ namespace Tuneups
                 if (add)
                 {
                     // Adding twice is a no-op.
-                    if ((object)s_command != null)
+                    if (s_command != null)
                     {
                         return;
                     }
 
                     // Without the game's list of loose items there is no command rather than one
                     // that finds nothing.
-                    if ((object)Instances() == null)
+                    if (Instances() == null)
                     {
                         State = "not added: the game's list of items lying in the world isn't the one this was made for";
                         TuneupsPlugin.Log?.LogWarning("Console command seeitems not added: the game's list of items lying in the world (ItemDrop.s_instances) wasn't found.");
@@ -126,7 +126,7 @@ namespace Tuneups
                     s_command = ConsoleCommands.Add(Name, Help,
                         new Terminal.ConsoleEvent(Run), new Terminal.ConsoleOptionsFetcher(TabOptions), out string why);
 
-                    if ((object)s_command == null)
+                    if (s_command == null)
                     {
                         State = "not added: " + why;
                         TuneupsPlugin.Log?.LogWarning("Console command seeitems not added: " + why + ".");
@@ -144,7 +144,7 @@ namespace Tuneups
                 ConsoleCommands.Remove(Name, s_command);
                 // Read before the null assignment, so the "removed" line is written only when a
                 // command was there.
-                bool was = (object)s_command != null;
+                bool was = s_command != null;
                 s_command = null;
                 State = "not added: turned off in the settings";
                 if (was)
@@ -165,7 +165,7 @@ namespace Tuneups
 
         internal static List<ItemDrop> Instances()
         {
-            if ((object)s_instancesField == null)
+            if (s_instancesField == null)
             {
                 FieldInfo f = AccessTools.Field(typeof(ItemDrop), "s_instances");
                 // Kept only when it is static and exactly List<ItemDrop>. Otherwise it stays null
@@ -180,7 +180,7 @@ namespace Tuneups
         private static List<KeyValuePair<string, string>> Known()
         {
             ObjectDB o = ObjectDB.instance;
-            if ((UnityEngine.Object)o == (UnityEngine.Object)null)
+            if (o == null)
             {
                 // With no ObjectDB, the last list built is returned, or an empty one that is not
                 // cached.
@@ -189,15 +189,15 @@ namespace Tuneups
 
             // A reference compare, so a new ObjectDB rebuilds the lists even if the old one is
             // still cached.
-            if ((object)s_known != null && (object)s_knownFrom == (object)o) return s_known;
+            if (s_known != null && (object)s_knownFrom == (object)o) return s_known;
 
             var texts = new List<KeyValuePair<string, string>>();
             var prefabs = new List<string>();
             foreach (GameObject g in o.m_items)
             {
-                if ((UnityEngine.Object)g == (UnityEngine.Object)null) continue;
+                if (g == null) continue;
                 ItemDrop d = g.GetComponent<ItemDrop>();
-                if ((UnityEngine.Object)d == (UnityEngine.Object)null || (object)d.m_itemData?.m_shared == null) continue;
+                if (d == null || d.m_itemData?.m_shared == null) continue;
 
                 texts.Add(new KeyValuePair<string, string>(SeeCreatures.Norm(g.name),
                     SeeCreatures.Norm(SeeCreatures.Shown(d.m_itemData.m_shared.m_name))));
@@ -238,7 +238,7 @@ namespace Tuneups
                 // Called for its side effect of filling s_knownPrefabs. If it fails, the options
                 // are just off and all.
                 Known();
-                if ((object)s_knownPrefabs != null) list.AddRange(s_knownPrefabs);
+                if (s_knownPrefabs != null) list.AddRange(s_knownPrefabs);
             }
             catch { }
             return list;
@@ -255,15 +255,15 @@ namespace Tuneups
 
         private static void Run(Terminal.ConsoleEventArgs args)
         {
-            Terminal Out = (object)args != null ? args.Context : null;
+            Terminal Out = args != null ? args.Context : null;
             try
             {
                 Player me = Player.m_localPlayer;
                 // 100 m when there is no radius setting.
-                float fallback = (object)DevCommands.Radius != null ? DevCommands.Radius.Value : 100f;
+                float fallback = DevCommands.Radius != null ? DevCommands.Radius.Value : 100f;
                 bool objects = SeeObjects.On();
 
-                if (!ParseArgs((object)args != null ? args.Args : null, fallback, objects, out List<string> names, out List<string> shown, out float radius, out bool clear, out string error))
+                if (!ParseArgs(args != null ? args.Args : null, fallback, objects, out List<string> names, out List<string> shown, out float radius, out bool clear, out string error))
                 {
                     Out?.AddString("seeitems: " + error + ". Usage: " + Usage);
                     return;
@@ -279,12 +279,12 @@ namespace Tuneups
                     return;
                 }
 
-                if ((UnityEngine.Object)me == (UnityEngine.Object)null)
+                if (me == null)
                 {
                     Out?.AddString("seeitems: no character (load a world first).");
                     return;
                 }
-                if ((object)Instances() == null)
+                if (Instances() == null)
                 {
                     Out?.AddString("seeitems: the game's list of items lying in the world wasn't found.");
                     return;
@@ -502,7 +502,7 @@ namespace Tuneups
             if (s_names.Count == 0) return;
 
             // No ZNetScene means the player has logged out, so the markers and the search go.
-            if ((UnityEngine.Object)ZNetScene.instance == (UnityEngine.Object)null)
+            if (ZNetScene.instance == null)
             {
                 Clear("you logged out");
                 return;
@@ -511,7 +511,7 @@ namespace Tuneups
             SeeObjects.Tick();
 
             // With no player yet, the markers are kept and the scan waits.
-            if ((UnityEngine.Object)Player.m_localPlayer == (UnityEngine.Object)null || Time.time < s_nextRefresh)
+            if (Player.m_localPlayer == null || Time.time < s_nextRefresh)
             {
                 return;
             }
@@ -531,7 +531,7 @@ namespace Tuneups
             if (m)
             {
                 Fish f = item.GetComponent<Fish>();
-                if ((UnityEngine.Object)f != (UnityEngine.Object)null) s_fish[item] = f;
+                if (f != null) s_fish[item] = f;
             }
             return m;
         }
@@ -540,7 +540,7 @@ namespace Tuneups
         {
             Player me = Player.m_localPlayer;
             List<ItemDrop> loose = Instances();
-            if ((UnityEngine.Object)me == (UnityEngine.Object)null || (object)loose == null) return;
+            if (me == null || loose == null) return;
 
             Vector3 pos = me.transform.position;
             // Squared distances are compared so that no square root is taken per item. A 50 m
@@ -552,7 +552,7 @@ namespace Tuneups
 
             foreach (ItemDrop item in loose)
             {
-                if ((UnityEngine.Object)item == (UnityEngine.Object)null || (object)item.m_itemData?.m_shared == null) continue;
+                if (item == null || item.m_itemData?.m_shared == null) continue;
                 float d = (item.transform.position - pos).sqrMagnitude;
 
                 // The distance check comes first, so items out of range are neither judged nor
@@ -560,7 +560,7 @@ namespace Tuneups
                 if (d > r2 || !Matches(item)) continue;
 
                 // A fish still swimming is not an item lying about
-                if (s_fish.TryGetValue(item, out Fish fish) && (UnityEngine.Object)fish != (UnityEngine.Object)null && !fish.IsOutOfWater())
+                if (s_fish.TryGetValue(item, out Fish fish) && fish != null && !fish.IsOutOfWater())
                 {
                     continue;
                 }
@@ -609,7 +609,7 @@ namespace Tuneups
                 // The square root turns the squared distance back into metres from the player.
                 string text = LabelText(ShownName(item), item.m_itemData.m_stack, Mathf.Sqrt(s_found[i].Value));
                 // The text is set only when it changes.
-                if ((UnityEngine.Object)m.Text != (UnityEngine.Object)null && text != m.Shown)
+                if (m.Text != null && text != m.Shown)
                 {
                     m.Text.text = text;
                     m.Shown = text;
@@ -637,7 +637,7 @@ namespace Tuneups
                 s_gone.Clear();
                 foreach (ItemDrop item in s_matches.Keys)
                 {
-                    if ((UnityEngine.Object)item == (UnityEngine.Object)null) s_gone.Add(item);
+                    if (item == null) s_gone.Add(item);
                 }
                 foreach (ItemDrop item in s_gone)
                 {
@@ -673,14 +673,14 @@ namespace Tuneups
                 ItemDrop item = kv.Key;
                 SeeCreatures.Marker m = kv.Value;
                 // Destroyed items are released after the loop, not inside it.
-                if ((UnityEngine.Object)item == (UnityEngine.Object)null)
+                if (item == null)
                 {
                     s_gone.Add(item);
                 }
-                else if ((UnityEngine.Object)cam == (UnityEngine.Object)null)
+                else if (cam == null)
                 {
                     // With no camera, only the labels are hidden; the orbs stay where they were.
-                    if ((UnityEngine.Object)m.Label != (UnityEngine.Object)null && m.Label.activeSelf) m.Label.SetActive(false);
+                    if (m.Label != null && m.Label.activeSelf) m.Label.SetActive(false);
                 }
                 else
                 {
@@ -691,14 +691,14 @@ namespace Tuneups
                     float size = Math.Max(0.12f, dist * 0.02f);
                     // Lifted by half its size as well, so a growing orb keeps clear of the item.
                     Vector3 orbAt = at + Vector3.up * (0.25f + size * 0.5f);
-                    if ((UnityEngine.Object)m.OrbT != (UnityEngine.Object)null)
+                    if (m.OrbT != null)
                     {
                         m.OrbT.position = orbAt;
                         // The orb copies the camera's rotation, so it faces the camera.
                         m.OrbT.rotation = cam.transform.rotation;
                         m.OrbT.localScale = new Vector3(size, size, size);
                     }
-                    if ((UnityEngine.Object)m.Label != (UnityEngine.Object)null)
+                    if (m.Label != null)
                     {
                         Vector3 screen = Utils.WorldToScreenPointScaled(cam, orbAt + Vector3.up * (size * 0.55f));
                         // A point behind the camera has z at or below 0 and would land on a
@@ -734,9 +734,9 @@ namespace Tuneups
             // Release does.
             m.View = null;
             m.Shown = "";
-            if ((UnityEngine.Object)m.Orb != (UnityEngine.Object)null) m.Orb.SetActive(false);
-            if ((UnityEngine.Object)m.Label != (UnityEngine.Object)null) m.Label.SetActive(false);
-            if ((UnityEngine.Object)m.Orb != (UnityEngine.Object)null || (UnityEngine.Object)m.Label != (UnityEngine.Object)null) s_pool.Push(m);
+            if (m.Orb != null) m.Orb.SetActive(false);
+            if (m.Label != null) m.Label.SetActive(false);
+            if (m.Orb != null || m.Label != null) s_pool.Push(m);
         }
 
         private static void Release(ItemDrop item)
@@ -747,10 +747,10 @@ namespace Tuneups
             s_marked.Remove(item);
             m.Item = null;
             m.Shown = "";
-            if ((UnityEngine.Object)m.Orb != (UnityEngine.Object)null) m.Orb.SetActive(false);
-            if ((UnityEngine.Object)m.Label != (UnityEngine.Object)null) m.Label.SetActive(false);
+            if (m.Orb != null) m.Orb.SetActive(false);
+            if (m.Label != null) m.Label.SetActive(false);
             // A marker with neither an orb nor a label is not pooled; it is simply dropped.
-            if ((UnityEngine.Object)m.Orb != (UnityEngine.Object)null || (UnityEngine.Object)m.Label != (UnityEngine.Object)null) s_pool.Push(m);
+            if (m.Orb != null || m.Label != null) s_pool.Push(m);
         }
 
         internal static void Clear(string why)
@@ -811,19 +811,19 @@ namespace Tuneups
             Color colour = Colour();
             // Orbs share one material, so this recolours them all. The label texts are set one by
             // one, pooled ones and those lent to SeeObjects included.
-            if ((UnityEngine.Object)s_material != (UnityEngine.Object)null) s_material.color = colour;
+            if (s_material != null) s_material.color = colour;
             foreach (SeeCreatures.Marker m in s_marked.Values)
             {
-                if ((UnityEngine.Object)m.Text != (UnityEngine.Object)null) m.Text.color = colour;
+                if (m.Text != null) m.Text.color = colour;
             }
             foreach (SeeCreatures.Marker m in s_pool)
             {
-                if ((UnityEngine.Object)m.Text != (UnityEngine.Object)null) m.Text.color = colour;
+                if (m.Text != null) m.Text.color = colour;
             }
             SeeObjects.Recolour(colour);
         }
 
-        private static Color Colour() => (object)DevCommands.ItemColor == null
+        private static Color Colour() => DevCommands.ItemColor == null
             ? DevCommands.DefaultItemColor
             : DevCommands.ItemColor.Value;
 
@@ -831,7 +831,7 @@ namespace Tuneups
         {
             bool spawned = s_pool.Count == 0;
             // The material is made on the first spawn and then reused for every marker after that.
-            if (spawned && (UnityEngine.Object)s_material == (UnityEngine.Object)null)
+            if (spawned && s_material == null)
             {
                 s_material = SeeCreatures.MakeMaterial("sylero_tuneups_seeitems", Colour(), Name, ref s_lookTold);
             }
@@ -839,14 +839,14 @@ namespace Tuneups
             SeeCreatures.Marker m = spawned ? SeeCreatures.Make(s_material, Colour(), "sylero_tuneups_seeitems_marker") : s_pool.Pop();
             if (m == null) return null;
 
-            if ((UnityEngine.Object)m.Orb != (UnityEngine.Object)null) m.Orb.SetActive(true);
+            if (m.Orb != null) m.Orb.SetActive(true);
             // A pooled marker that lost its label is given a new one.
-            if ((UnityEngine.Object)m.Label == (UnityEngine.Object)null && !spawned)
+            if (m.Label == null && !spawned)
             {
                 SeeCreatures.AddLabel(m, Colour());
             }
             // Labels start hidden; Follow shows them once the item is in front of the camera.
-            if ((UnityEngine.Object)m.Label != (UnityEngine.Object)null) m.Label.SetActive(false);
+            if (m.Label != null) m.Label.SetActive(false);
             return m;
         }
     }
