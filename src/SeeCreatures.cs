@@ -306,7 +306,7 @@ namespace Tuneups
 
         private static void Run(Terminal.ConsoleEventArgs args)
         {
-            Terminal Out = args != null ? args.Context : null;
+            Terminal term = args != null ? args.Context : null;
             try
             {
                 Player me = Player.m_localPlayer;
@@ -314,7 +314,7 @@ namespace Tuneups
                 if (!Parse(args != null ? args.Args : null, fallback, IsKnown, DevCommands.MaxRadius,
                     out List<string> names, out List<string> shown, out float radius, out bool clear, out string error))
                 {
-                    Out?.AddString("seecreatures: " + error + ". Usage: " + Usage);
+                    term?.AddString("seecreatures: " + error + ". Usage: " + Usage);
                     return;
                 }
 
@@ -324,13 +324,13 @@ namespace Tuneups
                     bool had = s_names.Count > 0;
                     string was = s_asked;
                     Clear("you cleared it");
-                    Out?.AddString(had ? "seecreatures: markers cleared (were on " + was + ")." : "seecreatures: nothing was marked. Usage: " + Usage);
+                    term?.AddString(had ? "seecreatures: markers cleared (were on " + was + ")." : "seecreatures: nothing was marked. Usage: " + Usage);
                     return;
                 }
 
                 if (me == null)
                 {
-                    Out?.AddString("seecreatures: no character (load a world first).");
+                    term?.AddString("seecreatures: no character (load a world first).");
                     return;
                 }
 
@@ -343,7 +343,7 @@ namespace Tuneups
                     {
                         if (!IsKnown(names[i]) && !IsOwnName(names[i]))
                         {
-                            Out?.AddString("seecreatures: no creature this game knows, nor a tamed one around you, is called anything like '" + shown[i] + "'. Usage: " + Usage);
+                            term?.AddString("seecreatures: no creature this game knows, nor a tamed one around you, is called anything like '" + shown[i] + "'. Usage: " + Usage);
                             return;
                         }
                     }
@@ -362,7 +362,7 @@ namespace Tuneups
 
                 string said = Summary(me.transform.position);
                 if (replaced != null && replaced != s_asked) said += " (Replaces " + replaced + ".)";
-                Out?.AddString(said);
+                term?.AddString(said);
                 if (s_logs++ < 60)
                 {
                     TuneupsPlugin.Log?.LogInfo("seecreatures: asked '" + args.FullLine + "' -> " + (all ? "every creature (all)" : string.Join(" | ", names.ToArray())) + "; " + said);
@@ -370,7 +370,7 @@ namespace Tuneups
             }
             catch (Exception e)
             {
-                Out?.AddString("seecreatures: " + e.Message);
+                term?.AddString("seecreatures: " + e.Message);
                 TuneupsPlugin.Log?.LogWarning("seecreatures: " + e?.ToString());
             }
         }

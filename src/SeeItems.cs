@@ -255,7 +255,7 @@ namespace Tuneups
 
         private static void Run(Terminal.ConsoleEventArgs args)
         {
-            Terminal Out = args != null ? args.Context : null;
+            Terminal term = args != null ? args.Context : null;
             try
             {
                 Player me = Player.m_localPlayer;
@@ -265,7 +265,7 @@ namespace Tuneups
 
                 if (!ParseArgs(args != null ? args.Args : null, fallback, objects, out List<string> names, out List<string> shown, out float radius, out bool clear, out string error))
                 {
-                    Out?.AddString("seeitems: " + error + ". Usage: " + Usage);
+                    term?.AddString("seeitems: " + error + ". Usage: " + Usage);
                     return;
                 }
 
@@ -275,18 +275,18 @@ namespace Tuneups
                     bool had = s_names.Count > 0;
                     string was = s_asked;
                     Clear("you cleared it");
-                    Out?.AddString(had ? "seeitems: markers cleared (were on " + was + ")." : "seeitems: nothing was marked. Usage: " + Usage);
+                    term?.AddString(had ? "seeitems: markers cleared (were on " + was + ")." : "seeitems: nothing was marked. Usage: " + Usage);
                     return;
                 }
 
                 if (me == null)
                 {
-                    Out?.AddString("seeitems: no character (load a world first).");
+                    term?.AddString("seeitems: no character (load a world first).");
                     return;
                 }
                 if (Instances() == null)
                 {
-                    Out?.AddString("seeitems: the game's list of items lying in the world wasn't found.");
+                    term?.AddString("seeitems: the game's list of items lying in the world wasn't found.");
                     return;
                 }
 
@@ -345,7 +345,7 @@ namespace Tuneups
 
                 // Mentioned only when the new search differs from the one it replaced.
                 if (replaced != null && replaced != s_asked) said += " (Replaces " + replaced + ".)";
-                Out?.AddString(said);
+                term?.AddString(said);
 
                 // At most 60 lines over the session, a count shared with Clear and Forget.
                 if (s_logs++ < 60)
@@ -356,7 +356,7 @@ namespace Tuneups
             }
             catch (Exception e)
             {
-                Out?.AddString("seeitems: " + e.Message);
+                term?.AddString("seeitems: " + e.Message);
                 TuneupsPlugin.Log?.LogWarning("seeitems: " + e?.ToString());
             }
         }
