@@ -260,7 +260,7 @@ namespace Tuneups
             {
                 Player me = Player.m_localPlayer;
                 // 100 m when there is no radius setting.
-                float fallback = DevCommands.Radius != null ? DevCommands.Radius.Value : 100f;
+                float fallback = DevCommands.Radius != null ? DevCommands.Radius.Value : DevCommands.DefaultRadius;
                 bool objects = SeeObjects.On();
 
                 if (!ParseArgs(args != null ? args.Args : null, fallback, objects, out List<string> names, out List<string> shown, out float radius, out bool clear, out string error))
@@ -367,12 +367,12 @@ namespace Tuneups
         internal static bool ParseArgs(string[] args, float fallback, bool objects, out List<string> names,
             out List<string> shown, out float radius, out bool clear, out string error)
         {
-            bool ok = SeeCreatures.Parse(args, fallback, objects ? new Func<string, bool>(IsKnownAny) : IsKnown, objects ? 2000f : 500f,
+            bool ok = SeeCreatures.Parse(args, fallback, objects ? new Func<string, bool>(IsKnownAny) : IsKnown, objects ? SeeObjects.MaxRadius : DevCommands.MaxRadius,
                 out names, out shown, out radius, out clear, out error);
 
             // Whatever limit was passed to Parse, a search for everything is capped at 500 m, even
             // with objects on.
-            if (ok && SeeCreatures.IsAll(names)) radius = Mathf.Min(radius, 500f);
+            if (ok && SeeCreatures.IsAll(names)) radius = Mathf.Min(radius, DevCommands.MaxRadius);
             return ok;
         }
 

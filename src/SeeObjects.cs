@@ -479,7 +479,7 @@ namespace Tuneups
             Vector2s zone = ZoneSystem.GetZone(me);
             // Zones are taken as 64 metres, plus one more ring all round. Radius 2000 gives 33
             // each way, 67 by 67 = 4489 zones; radius 500 gives 9, 19 by 19 = 361.
-            int n = Mathf.CeilToInt(s_radius / 64f) + 1;
+            int n = Mathf.CeilToInt(s_radius / ZoneSystem.c_ZoneSize) + 1;
             bool first = false;
             for (int y = zone.y - n; y <= zone.y + n; y++)
             {
