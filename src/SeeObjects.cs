@@ -280,8 +280,8 @@ namespace Tuneups
             Container box = go.GetComponentInChildren<Container>(true);     // a chest's Container is on the same object; a cart's or a grave's may be on a child
             Pickable pick = go.GetComponent<Pickable>();
             Piece piece = go.GetComponent<Piece>();
-            bool box_ = box != null;
-            info.HasContainer = box_;
+            bool hasBox = box != null;
+            info.HasContainer = hasBox;
             string boxName = box != null ? SeeCreatures.Shown(box.m_name) : "";
             string pieceName = piece != null ? SeeCreatures.Shown(piece.m_name) : "";
             string pickName = "", pickItem = "", pickItemName = "";
@@ -309,7 +309,7 @@ namespace Tuneups
 
             // Kind goes by the first present: ItemDrop, then a Container anywhere below, then
             // Pickable, else Other.
-            info.Kind = item != null ? Kind.Item : box_ ? Kind.Container : pick != null ? Kind.Pickable : Kind.Other;
+            info.Kind = item != null ? Kind.Item : hasBox ? Kind.Container : pick != null ? Kind.Pickable : Kind.Other;
             info.Names = NamesOf(go.name, boxName, pieceName, pickName, pickItem, pickItemName, other);
             info.Shown = ShownOf(go.name, boxName, pieceName, pickName, pickItemName, other);
             return info;
@@ -504,11 +504,11 @@ namespace Tuneups
         /// all of them, while only the nearest Most are kept as hits. Loose items are counted apart
         /// from objects and aren't tallied by name.
         /// </summary>
-        private static void Saw(ZDO zdo, ZNetScene scene, Dictionary<int, PrefabInfo> prefabs, float most)
+        private static void Saw(ZDO zdo, ZNetScene scene, Dictionary<int, PrefabInfo> prefabs, float r2)
         {
             Vector3 at = zdo.GetPosition();
             float d2 = (at - s_sweepFrom).sqrMagnitude;
-            if (d2 > most) { return; }
+            if (d2 > r2) { return; }
             PrefabInfo info;
             if (!prefabs.TryGetValue(zdo.GetPrefab(), out info)) { return; }
             if (scene != null && scene.FindInstance(zdo) != null) { return; }   // loaded: found by the objects sweep
@@ -544,7 +544,7 @@ namespace Tuneups
             }
             ZNetScene scene = ZNetScene.instance;
             Dictionary<int, PrefabInfo> prefabs = Prefabs();
-            float most = s_radius * s_radius;
+            float r2 = s_radius * s_radius;
             // The budget is checked only before each sector, so one batch can overshoot it by a
             // whole sector's count.
             while (s_sweepAt < s_sectors.Count && budget > 0)
@@ -559,7 +559,7 @@ namespace Tuneups
                 {
                     ZDO zdo = list[j];
                     if (zdo == null || !s_hashes.Contains(zdo.GetPrefab())) { continue; }
-                    Saw(zdo, scene, prefabs, most);
+                    Saw(zdo, scene, prefabs, r2);
                 }
             }
             // Portals are read only once every sector is done, in the same batch that finishes the
@@ -575,7 +575,7 @@ namespace Tuneups
                     foreach (ZDO zdo in list)
                     {
                         if (zdo == null || !s_hashes.Contains(zdo.GetPrefab())) { continue; }
-                        Saw(zdo, scene, prefabs, most);
+                        Saw(zdo, scene, prefabs, r2);
                     }
                 }
             }
@@ -605,7 +605,7 @@ namespace Tuneups
             if (scene == null) { return; }
             Dictionary<int, PrefabInfo> prefabs = Prefabs();
             Dictionary<ZDO, ZNetView> instances = InstancesOf != null ? InstancesOf(scene) : null;
-            float most = s_radius * s_radius;
+            float r2 = s_radius * s_radius;
 
             // While tallying lasts, the loaded tally shows the latest pass only, not a sum over
             // passes.
@@ -626,7 +626,7 @@ namespace Tuneups
                     if (zdo == null || view == null) { continue; }
                     Vector3 at = zdo.GetPosition();
                     float d2 = (at - me).sqrMagnitude;
-                    if (d2 > most) { continue; }
+                    if (d2 > r2) { continue; }
                     PrefabInfo info;
                     // Loaded loose items aren't taken from this list; only saved piles are counted
                     // here, by the sweep.
@@ -670,7 +670,7 @@ namespace Tuneups
                     bool gone = zdo == null || !zdo.IsValid() || zdo.GetPrefab() != h.Info.Hash;
                     // A gone ZDO isn't touched; its distance is never used.
                     float d2 = gone ? 0f : (zdo.GetPosition() - me).sqrMagnitude;
-                    if (gone || d2 > most || scene.FindInstance(zdo) != null)
+                    if (gone || d2 > r2 || scene.FindInstance(zdo) != null)
                     {
                         if (h.Info.Kind == Kind.Item) { UnloadedItems = Math.Max(0, UnloadedItems - 1); }
                         else
