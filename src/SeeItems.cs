@@ -425,11 +425,11 @@ namespace Tuneups
         {
             int looseN = s_found.Count;
 
-            string radius = s_asked + " within " + DevCommands.Metres(s_radius);
+            string search = s_asked + " within " + DevCommands.Metres(s_radius);
 
             if (looseN == 0 && SeeObjects.Total == 0)
             {
-                return "seeitems: no " + radius + " right now, loose, as an object or in a chest (" + SeeObjects.Scope() + "). Markers appear when one comes near, until seeitems off.";
+                return "seeitems: no " + search + " right now, loose, as an object or in a chest (" + SeeObjects.Scope() + "). Markers appear when one comes near, until seeitems off.";
             }
 
             var looseBy = new Dictionary<string, int[]>();
@@ -473,7 +473,7 @@ namespace Tuneups
                 nearest = SeeObjects.Nearest(SeeObjects.Hits[0], me);
             }
 
-            return "seeitems: " + radius + ": " + detail + "; " + SeeObjects.ObjectsPart() + "; " + SeeObjects.HoldsPart() +
+            return "seeitems: " + search + ": " + detail + "; " + SeeObjects.ObjectsPart() + "; " + SeeObjects.HoldsPart() +
                 (found > MostMarkers ? " (the " + MostMarkers.ToString() + " nearest are marked)" : "") + ". Nearest: " + nearest + "." +
                 (SeeObjects.Host ? "" : " Only what your game has loaded counts (you joined another player's world; the host's game finds the rest).");
         }
