@@ -669,13 +669,13 @@ namespace Tuneups
         // colour when an element's colour goes on.
         internal static bool[] Bright(IList<Color> colors)
         {
-            // With empty or null input this returns an empty array. `darkest` actually holds the
+            // With empty or null input this returns an empty array. `brightest` holds the
             // greatest lightness. The small epsilon keeps the brightest part bright even when all
             // parts are black.
             var bright = new bool[colors?.Count ?? 0];
-            float darkest = 0;
-            for (int i = 0; i < bright.Length; i++) darkest = Math.Max(darkest, Light(colors[i]));
-            for (int i = 0; i < bright.Length; i++) bright[i] = Light(colors[i]) >= darkest * 0.6f - 0.0001f;
+            float brightest = 0;
+            for (int i = 0; i < bright.Length; i++) brightest = Math.Max(brightest, Light(colors[i]));
+            for (int i = 0; i < bright.Length; i++) bright[i] = Light(colors[i]) >= brightest * 0.6f - 0.0001f;
             return bright;
         }
 
