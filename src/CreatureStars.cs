@@ -342,7 +342,7 @@ namespace Tuneups
             // change shows at once.
             if (s_better >= 0 && Time.unscaledTime < s_betterRead) return s_better;
             s_betterRead = Time.unscaledTime + 1f;
-            int was = s_better, look = 0;
+            int was = s_better, mode = 0;
             try
             {
                 if (s_styleField != null)
@@ -351,13 +351,13 @@ namespace Tuneups
                     // 0, where this draws the stars and the number itself.
                     bool custom = s_customField == null || ((ConfigEntry<bool>)s_customField.GetValue(null)).Value;
                     int style = Convert.ToInt32(((ConfigEntryBase)s_styleField.GetValue(null)).BoxedValue, CultureInfo.InvariantCulture);
-                    look = BetterUiMode(s_betterPatched, custom, style);
+                    mode = BetterUiMode(s_betterPatched, custom, style);
                 }
             }
-            catch { look = 0; }
-            s_better = look;
-            if (was >= 0 && was != look) TuneupsPlugin.Log?.LogInfo("Creature stars: BetterUI's enemy level style changed: " + Describe() + ".");
-            return look;
+            catch { mode = 0; }
+            s_better = mode;
+            if (was >= 0 && was != mode) TuneupsPlugin.Log?.LogInfo("Creature stars: BetterUI's enemy level style changed: " + Describe() + ".");
+            return mode;
         }
 
         // The status line: the stars, the number, and BetterUI's part.
@@ -744,9 +744,9 @@ namespace Tuneups
             try
             {
                 int better = Better();
-                // With BetterUI's mode 1 (number only) no stars are drawn. Setting `good` false
+                // With BetterUI's mode 1 (number only) no stars are drawn. Setting `withStars` false
                 // hides the copies through ShowStars(h, 0, ...) rather than leaving them up.
-                bool good = (StarsSetting == null || StarsSetting.Value) && better != 1;
+                bool withStars = (StarsSetting == null || StarsSetting.Value) && better != 1;
                 // The number goes in only when BetterUI shows none (mode 0). In modes 1 and 2 its
                 // number is used, so the name never carries two.
                 bool withNumber = (NumberSetting == null || NumberSetting.Value) && better == 0;
@@ -768,12 +768,12 @@ namespace Tuneups
                     // Level 1 has no star and level 2 or 3 is drawn by the game (level_2,
                     // level_3), so copies start at level 4; one copy per star, level minus one,
                     // capped at 10. Example: a level 6 boar gets Math.Min(5, 10) = 5 copies.
-                    int stars = good && h.CanDraw && level >= 4 ? Math.Min(level - 1, MostStars) : 0;
+                    int stars = withStars && h.CanDraw && level >= 4 ? Math.Min(level - 1, MostStars) : 0;
                     ShowStars(h, stars, element);
                     // At level 2 or 3 the game's own stars take the element's colour; at every
                     // other level this passes 0 and TintGame puts back their own colours, so a
                     // creature that goes above 3 stops tinting the game's stars.
-                    TintGame(h, good && h.CanDraw && (level == 2 || level == 3) ? element : 0);
+                    TintGame(h, withStars && h.CanDraw && (level == 2 || level == 3) ? element : 0);
                     if (withNumber && !h.IsBoss && h.Name != null) Prefix(h, level);
                 }
                 foreach (var c in s_dead) s_huds.Remove(c);
@@ -954,8 +954,8 @@ namespace Tuneups
             int hit = 0;
             foreach (var s in s_spots)
             {
-                var sb = new Rect(s.x - l.StarW * 0.5f, s.y - l.StarH * 0.5f, l.StarW, l.StarH);
-                if (sb.Overlaps(box)) hit++;
+                var star = new Rect(s.x - l.StarW * 0.5f, s.y - l.StarH * 0.5f, l.StarW, l.StarH);
+                if (star.Overlaps(box)) hit++;
             }
             return what + " " + N(box.width) + " x " + N(box.height) + " at " + P(box.center)
                 + (hit == 0 ? ", clear of the stars" : ", " + hit + " of " + s_spots.Count + " stars would touch its box");
