@@ -942,7 +942,7 @@ namespace Tuneups
         {
             if (g == null) return "(gone)";
             string sprite = g is Image si && si.sprite != null ? si.sprite.name : null;
-            Color32 c32 = (Color32)c;
+            Color32 c32 = c;
             return "'" + g.name + "' (" + g.GetType().Name + (sprite != null ? ", sprite '" + sprite + "'" : "")
                 + ") " + N(box.width) + " x " + N(box.height) + " at " + P(box.center)
                 + ", colour " + c32.r.ToString("X2") + c32.g.ToString("X2") + c32.b.ToString("X2") + c32.a.ToString("X2")
