@@ -307,11 +307,11 @@ namespace Tuneups
                     return;
                 }
                 string message;
-                bool told = want ? TurnOn(p, out message) : TurnOff("you turned it off", out message);
+                bool changed = want ? TurnOn(p, out message) : TurnOff("you turned it off", out message);
                 term?.AddString(message);
                 // The HUD message appears only when the state really changed. TurnOn returns false
                 // when it refuses.
-                if (told)
+                if (changed)
                 {
                     try { p.Message(MessageHud.MessageType.TopLeft, On ? "Noclip on" : "Noclip off"); } catch { }
                 }
