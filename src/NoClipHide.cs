@@ -147,16 +147,16 @@ namespace Tuneups
 			if (GhostFlag(p)) return "ghost mode was already on (left on)";
 			p.SetGhostMode(true);
 			s_ghostByUs = true;
-			bool zen = false, command = false;
+			bool zen = false, devcommands = false;
 			try
 			{
 				zen = Chainloader.PluginInfos.ContainsKey("ZenDragon.Zen.ModLib");
-				command = Chainloader.PluginInfos.ContainsKey("server_devcommands");
+				devcommands = Chainloader.PluginInfos.ContainsKey("server_devcommands");
 			}
 			catch { }
 			return "ghost mode on (the game's own, as the ghost command does"
 				+ (zen ? "; Zen.ModLib tells other players' games that have it, so their creatures don't see or hear you either" : "; other players' creatures don't know it")
-				+ (command ? "; Server Devcommands' own ghost options count it" : "") + ")";
+				+ (devcommands ? "; Server Devcommands' own ghost options count it" : "") + ")";
 		}
 		private static string GhostOff(Player p)
 		{
