@@ -151,7 +151,7 @@ namespace Tuneups
                     PatchRemakes();
                 }
 
-                bool was2 = Active;
+                bool alreadyOn = Active;
                 Active = true;
                 State = "on";
                 FileLog.Setup(TuneupsPlugin.Log,
@@ -162,7 +162,7 @@ namespace Tuneups
                         "Valharvest's pile parts weren't found)."));
                 // This rebuild picks up every food right away instead of waiting for the next
                 // world load. A second turn-on while already on does not rebuild.
-                if (!was2) Recollect("turned on");
+                if (!alreadyOn) Recollect("turned on");
             }
             catch (Exception e)
             {
@@ -200,17 +200,17 @@ namespace Tuneups
 
             // Valharvest's take copy decides what it takes with a Contains of its own list
             // (UseItem). If a newer Valharvest took by another rule, this couldn't help.
-            bool asksTheList = false, hasTheList = false;
+            bool loadsTheList = false, asksTheList = false;
             foreach (var instruction in ValharvestTrough.Code(ValharvestTrough.UseItem))
             {
-                var asked = instruction.operand as FieldInfo;
-                if (asked != null && asked == ValharvestTrough.FeedItemsField) asksTheList = true;
+                var field = instruction.operand as FieldInfo;
+                if (field != null && field == ValharvestTrough.FeedItemsField) loadsTheList = true;
                 var call = instruction.operand as MethodInfo;
                 if (call != null && call.Name == "Contains" &&
-                    call.DeclaringType == typeof(HashSet<string>)) hasTheList = true;
+                    call.DeclaringType == typeof(HashSet<string>)) asksTheList = true;
             }
             // Either one missing means the trough takes by some other rule, so nothing is patched.
-            if (!asksTheList || !hasTheList)
+            if (!loadsTheList || !asksTheList)
             {
                 why = "Valharvest's trough decides what it takes in a way this wasn't made for";
                 return false;
@@ -437,9 +437,9 @@ namespace Tuneups
 
                 // LetMeTameYou's tame list: what the player gives creatures to eat, so what that
                 // mod adds is covered without it being in this world yet.
-                var lmty = new List<string>();
+                var unknown = new List<string>();
                 var lmtyFood = new HashSet<string>();
-                LmtyFoods(lmtyFood, lmty);
+                LmtyFoods(lmtyFood, unknown);
                 foreach (var food in lmtyFood) s_animalFood.Add(food);
 
                 var added = new List<string>();
@@ -482,11 +482,11 @@ namespace Tuneups
                 }
 
                 // What the names LetMeTameYou's list gives didn't match: it skips these itself too.
-                if (lmty.Count > 0 && s_unknownLogs++ < 3)
+                if (unknown.Count > 0 && s_unknownLogs++ < 3)
                     FileLog.Info(TuneupsPlugin.Log,
-                        "Troughs take all food: LetMeTameYou's tame list names " + lmty.Count +
+                        "Troughs take all food: LetMeTameYou's tame list names " + unknown.Count +
                         " foods that aren't items in this game (LetMeTameYou leaves them out " +
-                        "too): " + string.Join(", ", lmty.Take(20).ToArray()) + (lmty.Count > 20 ? ", ..." : "") + ".");
+                        "too): " + string.Join(", ", unknown.Take(20).ToArray()) + (unknown.Count > 20 ? ", ..." : "") + ".");
             }
             catch (Exception e)
             {
