@@ -123,16 +123,15 @@ namespace Tuneups
         internal static bool Find(out string why)
         {
             if (!ValharvestTrough.Find(out why)) return false;
-            bool keeps = false;
-            bool change = false;
+            bool writes = false;
+            bool callsRpc = false;
             foreach (CodeInstruction ci in ValharvestTrough.Code(ValharvestTrough.TryConsume))
             {
                 MethodInfo m = ci.operand as MethodInfo;
-                if (m != null && m.DeclaringType == typeof(ZDO) && m.Name == "Set") keeps = true;
-                m = ci.operand as MethodInfo;
-                if (m != null && m.DeclaringType == typeof(ZNetView) && m.Name == "InvokeRPC") change = true;
+                if (m != null && m.DeclaringType == typeof(ZDO) && m.Name == "Set") writes = true;
+                if (m != null && m.DeclaringType == typeof(ZNetView) && m.Name == "InvokeRPC") callsRpc = true;
             }
-            if (!keeps || !change)
+            if (!writes || !callsRpc)
             {
                 why = "Valharvest's trough uses up its food in a way this wasn't made for";
                 return false;
