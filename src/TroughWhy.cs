@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace Tuneups
 {
-    // 11 troughs: when a Valharvest feeding trough doesn't take food, the local player gets a small message in the top left corner (Character.Message)
+    // When a Valharvest feeding trough doesn't take food, the local player gets a small message in the top left corner (Character.Message)
     // saying why: the trough holds another kind of food, it's full, or nothing eats the item.
     // Prefixes on Valharvest's UseItem (item not taken at all) and AddFeed (other food in it or full) for its trough.
     // Off: Valharvest's own messages, as before.
