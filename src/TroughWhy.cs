@@ -107,15 +107,15 @@ namespace Tuneups
         {
             // All four checks must match. A missing AddFeed counts as not matching.
             if (ValharvestTrough.AddFeed == null) return false;
-            bool other = false, full = false, got = false, need = false;
+            bool other = false, full = false, readsItem = false, readsAmount = false;
             foreach (CodeInstruction ci in ValharvestTrough.Code(ValharvestTrough.AddFeed))
             {
                 if (ci.opcode == OpCodes.Ldstr && ci.operand as string == "$vh_trough_other_feed") other = true;
                 if (ci.opcode == OpCodes.Ldstr && ci.operand as string == "$vh_trough_full") full = true;
-                if (ci.operand is MethodInfo m && m == ValharvestTrough.GetItem) got = true;
-                if (ci.operand is MethodInfo n && n == ValharvestTrough.GetAmount) need = true;
+                if (ci.operand is MethodInfo m && m == ValharvestTrough.GetItem) readsItem = true;
+                if (ci.operand is MethodInfo n && n == ValharvestTrough.GetAmount) readsAmount = true;
             }
-            return other && full && got && need;
+            return other && full && readsItem && readsAmount;
         }
 
         // An item used on the trough that isn't on its feed list: says why. Gear the game equips gets no message.
