@@ -145,7 +145,7 @@ namespace Tuneups
         {
             // Removes only this class's own patch from each method, leaving other mods' patches on
             // the same methods in place.
-            var posts = new (MethodInfo orig, string patch)[]
+            var patches = new (MethodInfo orig, string patch)[]
             {
                 (AccessTools.DeclaredMethod(typeof(CookingStation), "Awake"), nameof(AfterAwake)),
                 (AccessTools.DeclaredMethod(typeof(CookingStation), "Interact"), nameof(BeforeInteract)),
@@ -153,7 +153,7 @@ namespace Tuneups
                 (AccessTools.DeclaredMethod(typeof(Switch), "Interact"), nameof(BeforeHatch)),
                 (AccessTools.DeclaredMethod(typeof(Switch), "GetHoverText"), nameof(AfterHatchHover)),
             };
-            foreach (var v in posts)
+            foreach (var v in patches)
             {
                 try
                 {
@@ -229,14 +229,14 @@ namespace Tuneups
             if (st == null || st.m_slots == null) return -1;
             for (int i = 0; i < st.m_slots.Length; i++)
             {
-                Slot(st, i, out string name, out float cms, out int status, out bool cht);
+                Slot(st, i, out string name, out float time, out int status, out bool cht);
                 // A status other than 0 means done or burnt, which E already handles, so only
                 // status 0 is a candidate.
                 if (name.Length == 0 || status != 0) continue;
                 if (s_getConversion.Invoke(st, new[] {name}) == null) continue;   // not food the station cooks
                 // The lowest cooked time is taken as the food put on last. With slots at 12 s and
                 // 3 s, the 3 s slot wins; on a tie the lower index is kept.
-                if (best < 0 || cms < cooked) { best = i; item = name; cooked = cms; cheated = cht; }
+                if (best < 0 || time < cooked) { best = i; item = name; cooked = time; cheated = cht; }
             }
             return best;
         }
