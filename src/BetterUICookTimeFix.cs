@@ -118,16 +118,16 @@ namespace Tuneups
             }
             // The original IL must call ZNetView.IsOwner exactly once, so the replacement in
             // EveryStation is unambiguous.
-            int owner = 0;
+            int ownerChecks = 0;
             foreach (CodeInstruction i in PatchProcessor.GetOriginalInstructions(m))
             {
                 MethodInfo c = i.operand as MethodInfo;
                 if (c != null && c.Name == "IsOwner" && c.DeclaringType == typeof(ZNetView))
-                    owner++;
+                    ownerChecks++;
             }
-            if (owner != 1)
+            if (ownerChecks != 1)
             {
-                why = "BetterUI's cooking station hover checks the station's owner " + owner.ToString() + " times, not once";
+                why = "BetterUI's cooking station hover checks the station's owner " + ownerChecks.ToString() + " times, not once";
                 return false;
             }
             s_theirs = m;
