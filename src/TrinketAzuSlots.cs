@@ -40,7 +40,7 @@ namespace Tuneups
             return "Trinket " + k;
         }
 
-        // The index of the trinket for slot k in vet.Extras, which holds them
+        // The index of the trinket for slot k in worn.Extras, which holds them
         // oldest first, or -1: index count - 1 is slot 2, index count - 2 is
         // slot 3, and on down to index 0 in slot count + 1.
         internal static int ExtraIndexFor(int extrasCount, int k)
@@ -226,11 +226,11 @@ namespace Tuneups
             {
                 if (player != null && TrinketSlotsFix.Active && k <= TrinketSlotsFix.Slots)
                 {
-                    TrinketSlotsFix.Worn vet = TrinketSlotsFix.WornBy(player);
-                    int i = vet != null ? ExtraIndexFor(vet.Extras.Count, k) : -1;
+                    TrinketSlotsFix.Worn worn = TrinketSlotsFix.WornBy(player);
+                    int i = worn != null ? ExtraIndexFor(worn.Extras.Count, k) : -1;
                     if (i >= 0)
                     {
-                        shown = vet.Extras[i];
+                        shown = worn.Extras[i];
                         Inventory inventory = player.GetInventory();
                         // Extras can be stale: a trinket no longer equipped, or no longer in the
                         // inventory, shows as empty.
