@@ -386,15 +386,15 @@ namespace Tuneups
             {
                 if (!Active || item == null || !(__instance is Player) || item.m_shared == null
                     || item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Trinket) return;
-                ItemDrop.ItemData put = InSlot(__instance);
+                ItemDrop.ItemData old = InSlot(__instance);
                 // Nothing in the slot, or this trinket is already worn: nothing to move.
-                if (put == null || ReferenceEquals(put, item) || __instance.IsItemEquiped(item)) return;
+                if (old == null || ReferenceEquals(old, item) || __instance.IsItemEquiped(item)) return;
                 // The slot trinket is moved to the extras and the slot is emptied first. The
                 // game's EquipItem then sees a free slot and puts the new one in without taking
                 // the old one off.
-                s_worn.GetOrCreateValue(__instance).Extras.Add(put);
+                s_worn.GetOrCreateValue(__instance).Extras.Add(old);
                 SetSlot(__instance, null);
-                __state = put;
+                __state = old;
             }
             catch (Exception e)
             {
@@ -611,27 +611,27 @@ namespace Tuneups
                 sum += m;
             }
             float bigger = TrinketMax(inSlot, each, false);
-            // values[bar] already holds the slot trinket's max plus other gear's, so their is
+            // values[bar] already holds the slot trinket's max plus other gear's, so otherGear is
             // other gear's part alone. The slot trinket's part is then swapped for the largest
             // one. For example, slot 20, extras 30 and 10, other gear 5: values[bar] goes from 25
             // to 35, and added up it would have been 35 - 30 + 60 = 65.
-            float their = values[bar] - inSlot;
+            float otherGear = values[bar] - inSlot;
             values[bar] += bigger - inSlot;
             // This is read after values is changed, so it is the new bar length that the cut below
             // uses.
             float max = player.GetMaxAdrenaline();
             if (s_adrenaline != null)
             {
-                float a = s_adrenaline(player);
+                float adrenaline = s_adrenaline(player);
                 // Cutting here only lowers the stored value. No fill is reached through the normal
                 // path, so no full-adrenaline effect goes off. Both this and the bar log are
                 // capped, because UpdateModifiers runs often.
-                float c = ClampTo(a, max);
-                if (c != a)
+                float clamped = ClampTo(adrenaline, max);
+                if (clamped != adrenaline)
                 {
-                    s_adrenaline(player) = c;
+                    s_adrenaline(player) = clamped;
                     if (s_clampLogs++ < 10)
-                        TuneupsPlugin.Log?.LogInfo("Trinket slots: adrenaline " + a.ToString("0.#", CultureInfo.InvariantCulture)
+                        TuneupsPlugin.Log?.LogInfo("Trinket slots: adrenaline " + adrenaline.ToString("0.#", CultureInfo.InvariantCulture)
                             + " was more than the bar holds (" + max.ToString("0.#", CultureInfo.InvariantCulture)
                             + "): cut to a full bar, so it never shows over-full (the cut itself sets off no "
                             + "full-adrenaline effect).");
@@ -649,8 +649,8 @@ namespace Tuneups
             TuneupsPlugin.Log?.LogInfo("Trinket slots: max adrenaline "
                 + max.ToString("0.#", CultureInfo.InvariantCulture)
                 + ": the largest worn trinket's (" + bigger.ToString("0.#", CultureInfo.InvariantCulture)
-                + ") as in the game" + (their != 0f
-                    ? ", plus " + their.ToString("0.#", CultureInfo.InvariantCulture) + " from other gear" : "")
+                + ") as in the game" + (otherGear != 0f
+                    ? ", plus " + otherGear.ToString("0.#", CultureInfo.InvariantCulture) + " from other gear" : "")
                 + "; added up it would be "
                 + (max - bigger + sum).ToString("0.#", CultureInfo.InvariantCulture) + " (trinkets: "
                 + string.Join(", ", who.ToArray()) + "; " + AddsUpKey + " is off). When the bar is full, all "
@@ -682,9 +682,9 @@ namespace Tuneups
 
         static string NameOf(ItemDrop.ItemData item)
         {
-            string k = item?.m_shared?.m_name ?? "?";
-            try { return Localization.instance != null ? Localization.instance.Localize(k) : k; }
-            catch { return k; }
+            string name = item?.m_shared?.m_name ?? "?";
+            try { return Localization.instance != null ? Localization.instance.Localize(name) : name; }
+            catch { return name; }
         }
 
         static bool SameBar(ItemDrop.ItemData slot, List<ItemDrop.ItemData> extras)
