@@ -202,15 +202,15 @@ namespace Tuneups
                 object typed = TypedMinus();
                 // The control on the fixed Minus place, read through Keyboard.minusKey, to set
                 // beside the key that types "-".
-                object pedMinus = null;
+                object minusPlace = null;
                 if (s_current != null && s_minusKey != null)
                 {
                     object keyboard = s_current.GetValue(null, null);
-                    if (keyboard != null) pedMinus = s_minusKey.GetValue(keyboard, null);
+                    if (keyboard != null) minusPlace = s_minusKey.GetValue(keyboard, null);
                 }
                 string reader = UnityInput.Current != null ? UnityInput.Current.GetType().Name : "none";
                 TuneupsPlugin.Log?.LogInfo("Night view ready: key " + (TuneupsPlugin.NightKey != null ? TuneupsPlugin.NightKey.Value.ToString() : "?") +
-                    " with the building tool in hand" + (TuneupsPlugin.NightKey != null && TuneupsPlugin.NightKey.Value.MainKey == KeyCode.Minus ? "; on this keyboard the Minus place is " + KeyName(pedMinus) + ", the key that types - is " + KeyName(typed) + ", and the number pad's minus works too" : "") + " (keys read by BepInEx's " + reader + ").");
+                    " with the building tool in hand" + (TuneupsPlugin.NightKey != null && TuneupsPlugin.NightKey.Value.MainKey == KeyCode.Minus ? "; on this keyboard the Minus place is " + KeyName(minusPlace) + ", the key that types - is " + KeyName(typed) + ", and the number pad's minus works too" : "") + " (keys read by BepInEx's " + reader + ").");
             }
             catch (Exception e) { TuneupsPlugin.Log?.LogInfo("Night view ready (keys not described: " + e.Message + ")."); }
         }
