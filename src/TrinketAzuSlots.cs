@@ -178,8 +178,7 @@ namespace Tuneups
             if (s_indexByName == null) return false;
             try
             {
-                object[] args = new object[] { name, -1, false };
-                return (bool)s_indexByName.Invoke(null, args);
+                return (bool)s_indexByName.Invoke(null, new object[] { name, -1, false });
             }
             catch
             {
