@@ -193,13 +193,13 @@ namespace Tuneups
             }
             // The whole texture is drawn into a temporary target, and only the icon's rect is read
             // back from it.
-            RenderTexture blow = RenderTexture.GetTemporary(src.width, src.height, 0,
+            RenderTexture target = RenderTexture.GetTemporary(src.width, src.height, 0,
                 RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
             RenderTexture prev = RenderTexture.active;
             try
             {
-                Graphics.Blit(src, blow);
-                RenderTexture.active = blow;
+                Graphics.Blit(src, target);
+                RenderTexture.active = target;
                 var copy = new Texture2D(w, h, TextureFormat.RGBA32, false);
                 copy.ReadPixels(new Rect(r.x, r.y, w, h), 0, 0, false);
                 copy.Apply(false);
@@ -213,7 +213,7 @@ namespace Tuneups
                 // The previous render target is put back, and the temporary is released even if
                 // reading throws.
                 RenderTexture.active = prev;
-                RenderTexture.ReleaseTemporary(blow);
+                RenderTexture.ReleaseTemporary(target);
             }
         }
 
@@ -249,8 +249,8 @@ namespace Tuneups
             // by about twice its size.
             var glow = new float[n];
             // And the opaque pixels' average shade, and their tint outside the glow.
-            float dx_ = 0f, dy_ = 0f, dark = 0f, bgNear = 0f;
-            int cGrn = 0, cBackNear = 0;
+            float tintR = 0f, tintG = 0f, tintB = 0f, shadeSum = 0f;
+            int opaqueCount = 0, tintCount = 0;
             for (int i = 0; i < n; i++)
             {
                 if (found)
@@ -263,20 +263,20 @@ namespace Tuneups
                 Color32 c = px[i];
                 // Only nearly opaque pixels (alpha above 242) count. Their brightness uses the
                 // usual 0.3/0.59/0.11 weights.
-                if (c.a > 242) { cGrn++; bgNear += (0.3f * c.r + 0.59f * c.g + 0.11f * c.b) / 255f;
+                if (c.a > 242) { opaqueCount++; shadeSum += (0.3f * c.r + 0.59f * c.g + 0.11f * c.b) / 255f;
                     // Only opaque pixels wholly outside the glow set the tint, so the glow's own
                     // colour doesn't feed back into it.
-                    if (glow[i] <= 0f) { dx_ += c.r; dy_ += c.g; dark += c.b; cBackNear++; } }
+                    if (glow[i] <= 0f) { tintR += c.r; tintG += c.g; tintB += c.b; tintCount++; } }
             }
             // The tint just outside the glow: the colour the cleared glow fades towards.
-            float bgNear2 = cGrn > 0 ? bgNear / cGrn : 0.3f;
-            Color bgTint = cBackNear > 0
-                ? new Color(dx_ / cBackNear / 255f, dy_ / cBackNear / 255f, dark / cBackNear / 255f)
+            float avgShade = opaqueCount > 0 ? shadeSum / opaqueCount : 0.3f;
+            Color bgTint = tintCount > 0
+                ? new Color(tintR / tintCount / 255f, tintG / tintCount / 255f, tintB / tintCount / 255f)
                 : new Color(0.3f, 0.3f, 0.3f);
             for (int i = 0; i < n; i++)
             {
-                Color32 B = px[i];
-                float rb = B.r / 255f, gb = B.g / 255f, bb = B.b / 255f, ab = B.a / 255f;
+                Color32 c = px[i];
+                float rb = c.r / 255f, gb = c.g / 255f, bb = c.b / 255f, ab = c.a / 255f;
                 float max = Math.Max(rb, Math.Max(gb, bb)), min = Math.Min(rb, Math.Min(gb, bb));
                 float satur = max > 0.001f ? (max - min) / max : 0f;
                 // Dark, grey pixels (brightest channel at most 0.2 and saturation at most 0.35)
@@ -287,7 +287,7 @@ namespace Tuneups
                 float k = glow[i] * keep;
                 // A quarter of the pixel's brightness difference from the average is kept, so some
                 // shading survives the fade.
-                float lift = (0.3f * rb + 0.59f * gb + 0.11f * bb - bgNear2) * 0.25f;
+                float lift = (0.3f * rb + 0.59f * gb + 0.11f * bb - avgShade) * 0.25f;
                 float r_ = rb * (1f - k) + (bgTint.r * 0.75f + lift) * k;
                 float g_ = gb * (1f - k) + (bgTint.g * 0.75f + lift) * k;
                 float b_ = bb * (1f - k) + (bgTint.b * 0.75f + lift) * k;
