@@ -34,7 +34,7 @@ namespace Tuneups
         // The liquid type of tar. Only pits of this type are looked at.
         internal const int TarType = 1;
 
-        internal const string P = "Tar pit check: ";
+        internal const string Prefix = "Tar pit check: ";
 
         // How many height updates of each pit are written out in full, and how many pits get the full
         // treatment this session.
@@ -213,7 +213,7 @@ namespace Tuneups
             s_warns++;
             try
             {
-                TuneupsPlugin.Log?.LogWarning(P + msg + (s_warns == 3 ? " (no more tar pit check warnings this session)" : "") + ".");
+                TuneupsPlugin.Log?.LogWarning(Prefix + msg + (s_warns == 3 ? " (no more tar pit check warnings this session)" : "") + ".");
             }
             catch { }
         }
@@ -270,7 +270,7 @@ namespace Tuneups
                 float volume, deepest;
                 int wet;
                 Totals(__instance, out volume, out wet, out deepest);
-                FileLog.Info(TuneupsPlugin.Log, P + "pit " + pit.Id + " awake at " + V(pos) + ": saved liquid " +
+                FileLog.Info(TuneupsPlugin.Log, Prefix + "pit " + pit.Id + " awake at " + V(pos) + ": saved liquid " +
                     (pit.Loads > 0 ? "loaded" : "none (starting level)") + ", volume " + F(volume, "0.0") + " m3 in " +
                     wet + " wet cells, deepest " + F(deepest) + " m; owner " + Owner(__instance) +
                     (s_awakeLines == MaxAwakeLines ? " (no more awake lines this session)" : "") + ".");
@@ -349,7 +349,7 @@ namespace Tuneups
         private static void WriteFull(LiquidVolume lv, Pit pit, float now)
         {
             Vector3 pos = lv.transform.position;
-            string head = P + "pit " + pit.Id + " update " + pit.Updates + "/" + FullUpdates;
+            string head = Prefix + "pit " + pit.Id + " update " + pit.Updates + "/" + FullUpdates;
             Say(() => head + " pit: " + PitLine(lv, pit, pos, now));
             Say(() => head + " rays: " + RaysLine(lv, pos));
             Say(() => head + " under: " + UnderLine(lv, pos));
@@ -641,7 +641,7 @@ namespace Tuneups
             string centreText = heights != null && depths != null && centre < heights.Count && centre < depths.Count
                 ? "centre surface " + F(heights[centre] + depths[centre]) + " m (floor " + F(heights[centre]) + ")"
                 : "no centre cell";
-            return P + "pit " + pit.Id + " summary at " + V(pos) + ": volume " + F(volume, "0.0") + " m3 in " + wet +
+            return Prefix + "pit " + pit.Id + " summary at " + V(pos) + ": volume " + F(volume, "0.0") + " m3 in " + wet +
                 " wet cells, misses " + misses + " of " + (heights?.Count ?? 0) + ", " + centreText +
                 " from the pit's y, owner " + Owner(lv) + ", loads " + pit.Loads + ".";
         }
