@@ -238,10 +238,10 @@ namespace Tuneups
             Read++;
 
             // Told for the first few distinct stones: what the stone holds and what its slot shows.
-            string err = prefab + "|" + own + "|" + level;
+            string key = prefab + "|" + own + "|" + level;
             // s_told also stops a repeat line for the same prefab, name and level, so at most
             // eight distinct stones are logged per session.
-            if (s_readLogs < 8 && s_told.Add(err))
+            if (s_readLogs < 8 && s_told.Add(key))
             {
                 s_readLogs++;
                 TuneupsPlugin.Log?.LogInfo("Pal stone names: a stone holds " + prefab + (string.IsNullOrEmpty(own) ? "" : " named '" + own + "'")
@@ -517,12 +517,12 @@ namespace Tuneups
                 if (p.Key == null || p.Value.Go == null) gone.Add(p.Key);
             }
             foreach (Transform t in gone) s_labels.Remove(t);
-            List<object> gone2 = new List<object>();
+            List<object> goneOwners = new List<object>();
             foreach (KeyValuePair<object, Owner> p in s_owners)
             {
-                if (p.Key is UnityEngine.Object u && u == null) gone2.Add(p.Key);
+                if (p.Key is UnityEngine.Object u && u == null) goneOwners.Add(p.Key);
             }
-            foreach (object k in gone2) s_owners.Remove(k);
+            foreach (object k in goneOwners) s_owners.Remove(k);
         }
 
         private static int s_errors;
