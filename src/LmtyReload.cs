@@ -420,8 +420,8 @@ internal static class LmtyReload
     }
     // The true argument includes inactive children, so a saddle that is disabled but still in use
     // is found.
-    foreach (Sadle e in c.GetComponentsInChildren<Sadle>(true))
-      if (e != null && e.HaveValidUser()) return true;
+    foreach (Sadle saddle in c.GetComponentsInChildren<Sadle>(true))
+      if (saddle != null && saddle.HaveValidUser()) return true;
     return false;
   }
 
@@ -430,12 +430,12 @@ internal static class LmtyReload
   {
     try
     {
-      ConfigEntryBase e = s_plugin != null
+      ConfigEntryBase entry = s_plugin != null
         ? AccessTools.Field(s_plugin, "increasedInteractDistance")?.GetValue(null) as ConfigEntryBase
         : null;
       // BoxedValue is whatever the setting holds at this moment. If the field is missing or of
       // another type, the log uses the setting's name instead.
-      return e != null ? e.BoxedValue + " m" : "its Increased Interact Distance";
+      return entry != null ? entry.BoxedValue + " m" : "its Increased Interact Distance";
     }
     catch { return "its Increased Interact Distance"; }
   }
