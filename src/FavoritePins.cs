@@ -136,9 +136,9 @@ namespace Tuneups
                 orphans.Remove(oldKey);      // so the file isn't saved with a setting that doesn't exist
                 // This flag is true only when the old line's value reads "false" (ignoring case
                 // and outer spaces); an empty or missing value counts as not false.
-                var wasOn = string.Equals((text ?? "").Trim(), "false", StringComparison.OrdinalIgnoreCase);
+                var wasOff = string.Equals((text ?? "").Trim(), "false", StringComparison.OrdinalIgnoreCase);
                 // A value the player already set for the new key is never overwritten.
-                if (!hadIt & wasOn)
+                if (!hadIt & wasOff)
                 {
                     // The old setting was off and the file doesn't set the new one yet
                     Setting.Value = false;
@@ -146,7 +146,7 @@ namespace Tuneups
                 // Saving writes the file without the removed old line, so the carry-over runs only
                 // once.
                 config.Save();
-                FileLog.Setup(TuneupsPlugin.Log, "Settings: " + OldKey + " (" + (wasOn ? "off" : "on") + ") is now " + Key
+                FileLog.Setup(TuneupsPlugin.Log, "Settings: " + OldKey + " (" + (wasOff ? "off" : "on") + ") is now " + Key
                     + " (" + (Setting.Value ? "on" : "off")
                     + (hadIt ? ", already set" : ", kept") + "); favorite portal pins are drawn in their own colour at the normal size now (Favorite pin size 2 is the old double size).");
             }
