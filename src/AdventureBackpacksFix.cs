@@ -248,7 +248,7 @@ internal static class AdventureBackpacksFix
         diff = "";
         // Only these names may be called. Newobj counts as a call, so constructing any object
         // rejects the method.
-        HashSet<string> quests = ["op_Inequality", "get_gameObject", "get_name", "StartsWith"];
+        HashSet<string> allowed = ["op_Inequality", "get_gameObject", "get_name", "StartsWith"];
         List<string> usedStrings = [];
         int stores = 0;
         foreach (Instruction ci in IL.Read(method))
@@ -256,7 +256,7 @@ internal static class AdventureBackpacksFix
             if (ci.Op == OpCodes.Call || ci.Op == OpCodes.Callvirt || ci.Op == OpCodes.Newobj)
             {
                 MethodBase? call = ci.Operand as MethodBase;
-                if (call is not null && quests.Contains(call.Name))
+                if (call is not null && allowed.Contains(call.Name))
                     continue;
                 diff = $"calls {(call is not null ? $"{call.DeclaringType?.Name}.{call.Name}" : "something")}";
                 return false;
