@@ -8,7 +8,7 @@ namespace Tuneups
         /// <summary>
         /// The disk listener, once found.
         /// </summary>
-        private static DiskLogListener watch;
+        private static DiskLogListener diskListener;
         /// <summary>
         /// Set before the search, so the listeners are searched at most once, even if that search
         /// throws.
@@ -29,15 +29,15 @@ namespace Tuneups
                     {
                         if (listener is DiskLogListener disk)
                         {
-                            watch = disk;
+                            diskListener = disk;
                             break;
                         }
                     }
                 }
-                if (watch != null)
+                if (diskListener != null)
                 {
                     // Sent to the disk listener directly, so the console listener never sees it.
-                    watch.LogEvent(source, new LogEventArgs(message, LogLevel.Info, source));
+                    diskListener.LogEvent(source, new LogEventArgs(message, LogLevel.Info, source));
                     return;
                 }
             }
@@ -45,7 +45,7 @@ namespace Tuneups
             {
                 // After a failure the line goes out as a debug line, and the search is not tried
                 // again.
-                watch = null;
+                diskListener = null;
             }
 
             try { source.LogDebug(message); } catch { }
