@@ -249,15 +249,15 @@ namespace Tuneups
             {
                 // Skip(1) leaves out the name and version line, which is no fix. Each further line
                 // counts once, so a fix's counted state depends on its status line's wording.
-                foreach (string section in StatusLines().Skip(1))
+                foreach (string line in StatusLines().Skip(1))
                 {
-                    int colon = section.IndexOf(": ", StringComparison.Ordinal);
+                    int colon = line.IndexOf(": ", StringComparison.Ordinal);
                     // A line with no ": " is taken whole as its state, so it still counts as on
                     // only if it starts with "on" or "added".
-                    string state = colon >= 0 ? section.Substring(colon + 2) : section;
+                    string state = colon >= 0 ? line.Substring(colon + 2) : line;
                     // The portal favorites line says nothing simple at the start of its state, so
                     // it is counted from the flags instead; friend markers share that line.
-                    if (section.StartsWith("Portal favorites", StringComparison.Ordinal)
+                    if (line.StartsWith("Portal favorites", StringComparison.Ordinal)
                             ? PortalFavorites.AnyOn || FriendMarkers.Active
                             : state.StartsWith("on", StringComparison.Ordinal)
                               || state.StartsWith("added", StringComparison.Ordinal)) on++;
