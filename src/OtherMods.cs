@@ -65,10 +65,10 @@ namespace Tuneups
             try
             {
                 PluginInfo info;
-                // The cast compares against Unity's null, so a destroyed plugin object counts as
+                // This compares against Unity's null, so a destroyed plugin object counts as
                 // missing too.
                 if (guid != null && Chainloader.PluginInfos.TryGetValue(guid, out info)
-                    && info != null && (UnityEngine.Object)info.Instance != (UnityEngine.Object)null)
+                    && info != null && info.Instance != null)
                 {
                     Assembly file = info.Instance.GetType().Assembly;
                     from = file.GetName().Name + " (" + guid + ")";
