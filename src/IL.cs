@@ -26,8 +26,7 @@ internal static class IL
         var map = new Dictionary<short, OpCode>();
         foreach (FieldInfo f in typeof(OpCodes).GetFields(BindingFlags.Public | BindingFlags.Static))
         {
-            object v = f.GetValue(null);
-            if (v is OpCode op)
+            if (f.GetValue(null) is OpCode op)
             {
                 map[op.Value] = op;
             }
