@@ -132,7 +132,7 @@ namespace Tuneups
                     " who shares their position on the map gets a marker after the name of the portal nearest to" +
                     " them (or on a line under the list when that portal has no row on the screen), in " + PortalFavorites.Hex(Paint) +
                     "; faint further than " + FarFrom.ToString("0", CultureInfo.InvariantCulture) + " m from every portal; looked at every " +
-                    1.5f.ToString("0.#", CultureInfo.InvariantCulture) + " s while the map is open.");
+                    PortalFavorites.FriendRefresh.ToString("0.#", CultureInfo.InvariantCulture) + " s while the map is open.");
             }
             catch (Exception exception)
             {
