@@ -577,9 +577,9 @@ namespace Tuneups
             foreach (var ba in all)
             {
                 var ai = ba as MonsterAI;
-                // The cast to UnityEngine.Object uses Unity's null check. It skips creatures
-                // already destroyed but still in the instance list.
-                if (ai == null || ai == (UnityEngine.Object)null) continue;
+                // Unity's null check skips creatures already destroyed but still in the
+                // instance list.
+                if (ai == null) continue;
                 if (ai.m_consumeItems == null) continue;
                 foreach (var drop in ai.m_consumeItems)
                 {
