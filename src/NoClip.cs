@@ -380,7 +380,7 @@ namespace Tuneups
                 if (s_zone == null) s_zone = AccessTools.Field(typeof(EnvZone), "s_triggered");
                 if (s_zoneExit == null) s_zoneExit = AccessTools.Method(typeof(EnvZone), "OnTriggerExit", new[] { typeof(Collider) });
                 EnvZone z = s_zone == null ? null : s_zone.GetValue(null) as EnvZone;
-                if (z != null && z != null && s_zoneExit != null)
+                if (z != null && s_zoneExit != null)
                 {
                     s_zoneExit.Invoke(z, new object[] { col });
                     left.Add("an area's own light (" + z.m_environment + ")");
