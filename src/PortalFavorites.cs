@@ -1696,7 +1696,7 @@ namespace Tuneups
         : mates.Count > 0 ? mates[mates.Count - 1].transform.GetSiblingIndex() + 1 : here;
       // The row leaves its place before it is put back, so every index after it moves down by one.
       // Example: a row at 2 dropped before the row at 5 ends up at 4.
-      if (to > here) to--; // the row leaves its place before it fits again, so the target shifts
+      if (to > here) to--;
       // Nothing moved, so no sibling change is made and no page is redone.
       if (to == here) return;
       row.transform.SetSiblingIndex(to);
